@@ -20,7 +20,7 @@ namespace LiveSoundRack.Tray.Services
     {
         public static TrayLsrbEnvelope<TrayCoreStateDto> DecodeCore(byte[] bytes)
         {
-            var reader = new LsrbReader(bytes, LsrbMessageKind.Checkpoint, LsrbDomainId.CoreOperational);
+            var reader = new LsrbReader(bytes, LsrbMessageKind.Snapshot, LsrbDomainId.Core);
             RequirePublished(reader);
             // Every section the core domain needs is required up front, so a checkpoint missing
             // any of them fails as a whole instead of yielding a partly filled state. Each call
@@ -49,7 +49,7 @@ namespace LiveSoundRack.Tray.Services
 
         public static TrayLsrbEnvelope<PlaybackStatusDto> DecodePlayback(byte[] bytes)
         {
-            var reader = new LsrbReader(bytes, LsrbMessageKind.Checkpoint, LsrbDomainId.PlaybackDisplay);
+            var reader = new LsrbReader(bytes, LsrbMessageKind.Snapshot, LsrbDomainId.Playback);
             RequirePublished(reader);
             var offset = reader.RecordOffset(reader.RequireSection(5121, 192), 0);
             return Envelope(reader, TrayDeltaProjection.ReadPlayback(reader, offset));
@@ -57,7 +57,7 @@ namespace LiveSoundRack.Tray.Services
 
         public static TrayLsrbEnvelope<PluginTrayStateDto> DecodePlugin(byte[] bytes)
         {
-            var reader = new LsrbReader(bytes, LsrbMessageKind.Checkpoint, LsrbDomainId.Plugin);
+            var reader = new LsrbReader(bytes, LsrbMessageKind.Snapshot, LsrbDomainId.Plugin);
             RequirePublished(reader);
             var offset = reader.RecordOffset(reader.RequireSection(4865, 144), 0);
             return Envelope(reader, TrayDeltaProjection.ReadPlugin(reader, offset));
@@ -635,7 +635,7 @@ namespace LiveSoundRack.Tray.Services
                     LsrbControlMessage.ParseSnapshotRequired(payload, out domain, out sessionEpoch, out revision);
                     // Recovery is requested and then the connection is dropped, so the next
                     // subscribe carries the recovered cursor.
-                    recoveryHandler(domain, sessionEpoch, revision);
+                    recoveryHandler(domain, revision, sessionEpoch);
                     return false;
                 }
                 return false;

@@ -497,9 +497,9 @@ namespace LiveSoundRack.Tray.Services
             Update(operationId, "force-terminating", "Terminating the exact Server.Core process after a potentially committed stop request.");
             if (processManager.TryTerminateExact(identity, timeouts.ForceExitMilliseconds)) return true;
 
-            // Missing counts as stopped. Found or Ambiguous here means a process may still be
+            // Stopped means no process is left. Found or Ambiguous here means a process may still be
             // running that this code could not terminate.
-            if (processManager.RefreshServerIdentity().State == ServerProcessLookupState.Missing) return true;
+            if (processManager.RefreshServerIdentity().State == ServerProcessLookupState.Stopped) return true;
 
             Fail(operationId, "supervisor-force-terminate-failed", "Server.Core exact termination failed or its identity changed after the stop request may have been committed.");
             return false;

@@ -497,7 +497,7 @@ namespace LiveSoundRack.Tray.Services
                 byte[] checkpoint = GetCheckpointBytes(domain, remaining);
                 var reader = new LsrbReader(
                     checkpoint,
-                    LsrbMessageKind.Checkpoint,
+                    LsrbMessageKind.Snapshot,
                     (LsrbDomainId)(int)domain);
                 lock (sessionSync)
                 {

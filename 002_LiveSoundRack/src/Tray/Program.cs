@@ -1,0 +1,35 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace LiveSoundRack.Tray
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// A second launch sets this event, which brings up the running tray's widget.
+        /// </summary>
+        private const string ShowWidgetEventName = @"Local\LiveSoundRack.Server.ShowWidget";
+        private const string WindowsStartupArgument = "--launched-from-windows-startup";
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            bool createdNew;
+            using (var showWidgetSignal = new EventWaitHandle(false, EventResetMode.AutoReset, ShowWidgetEventName, out createdNew))
+            {
+                if (!createdNew)
+                {
+                    showWidgetSignal.Set();
+                    return;
+                }
+
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                bool launchedFromWindowsStartup = args.Any(argument => string.Equals(argument, WindowsStartupArgument, StringComparison.OrdinalIgnoreCase));
+                Application.Run(new TrayApplicationContext(showWidgetSignal, launchedFromWindowsStartup));
+            }
+        }
+    }
+}
