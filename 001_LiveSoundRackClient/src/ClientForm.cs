@@ -279,14 +279,7 @@ namespace LiveSoundRack.Client
             await newBrowser.EnsureCoreWebView2Async(environment);
             // Runs before any page script so the web UI can detect it is hosted in this shell; the
             // observer covers documents whose root element does not exist yet.
-            await newBrowser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                "(function(){" +
-                "Object.defineProperty(window,'__LIVESOUNDRACK_CLIENT__',{value:true,writable:false,configurable:false});" +
-                "function mark(){if(!document.documentElement){return false;}" +
-                "document.documentElement.classList.add('lsr-client-shell');return true;}" +
-                "if(!mark()){var observer=new MutationObserver(function(){if(mark()){observer.disconnect();}});" +
-                "observer.observe(document,{childList:true,subtree:true});}" +
-                "})();");
+            await newBrowser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ClientPageIntegration.DocumentStartupScript);
             ConfigureBrowser(newBrowser);
 
             // The old browser is removed only after the new one is ready, so the host is never

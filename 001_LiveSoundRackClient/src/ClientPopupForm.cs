@@ -62,7 +62,7 @@ namespace LiveSoundRack.Client
                 await browser.EnsureCoreWebView2Async(environment);
                 // The script is registered before the first Navigate, so the initial page already
                 // sees the client marker.
-                await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"(function(){Object.defineProperty(window,'__LIVESOUNDRACK_CLIENT__',{value:true,writable:false,configurable:false});function mark(){if(!document.documentElement){return false;}document.documentElement.classList.add('lsr-client-shell');return true;}if(!mark()){var observer=new MutationObserver(function(){if(mark()){observer.disconnect();}});observer.observe(document,{childList:true,subtree:true});}})();");
+                await browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ClientPageIntegration.DocumentStartupScript);
                 browser.CoreWebView2.NavigationStarting += this.OnNavigationStarting;
                 browser.CoreWebView2.NavigationCompleted += this.OnNavigationCompleted;
                 browser.CoreWebView2.DocumentTitleChanged += this.OnDocumentTitleChanged;
