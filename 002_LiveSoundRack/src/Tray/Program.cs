@@ -25,6 +25,9 @@ namespace LiveSoundRack.Tray
                     return;
                 }
 
+                // Under Mono a request that times out keeps its connection, and the supervisor's
+                // 500 ms probes would soon use up the default two connections per server.
+                System.Net.ServicePointManager.DefaultConnectionLimit = 64;
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 bool launchedFromWindowsStartup = args.Any(argument => string.Equals(argument, WindowsStartupArgument, StringComparison.OrdinalIgnoreCase));
