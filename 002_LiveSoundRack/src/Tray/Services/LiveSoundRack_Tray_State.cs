@@ -553,9 +553,10 @@ namespace LiveSoundRack.Tray.Services
         {
             while (!token.IsCancellationRequested)
             {
-                // Any failure other than cancellation is swallowed so the loop keeps reconnecting.
+                // Any failure other than cancellation of the stream, including the abort that
+                // RequestReconnect causes, is swallowed so the loop keeps reconnecting.
                 try { await RunConnectionAsync(token).ConfigureAwait(false); }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
                 catch { }
                 try { await Task.Delay(1000, token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }
