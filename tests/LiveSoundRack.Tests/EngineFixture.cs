@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Threading;
 using LiveSoundRack.Tray.Services;
 using Xunit;
@@ -14,15 +15,16 @@ namespace LiveSoundRack.Tests
     {
         internal readonly ServerProcessManager ProcessManager = new ServerProcessManager();
         internal readonly SupervisorCoreControlClient CoreControl = new SupervisorCoreControlClient();
-        internal ServerProcessIdentity Identity;
 
         public EngineFixture()
         {
-            Identity = ProcessManager.StartServerHidden();
+            // As the tray's Program sets it: Mono keeps the connection of a timed-out request.
+            ServicePointManager.DefaultConnectionLimit = 64;
+            ServerProcessIdentity identity = ProcessManager.StartServerHidden();
             long milliseconds;
             CoreHealthSnapshot health;
-            if (!CoreControl.WaitForCoreHealth(Identity, 20000, CancellationToken.None, out milliseconds, out health)
-                || !CoreControl.WaitForWebHealth(Identity, health.SessionId, 20000, CancellationToken.None, out milliseconds))
+            if (!CoreControl.WaitForCoreHealth(identity, 20000, CancellationToken.None, out milliseconds, out health)
+                || !CoreControl.WaitForWebHealth(identity, health.SessionId, 20000, CancellationToken.None, out milliseconds))
             {
                 throw new InvalidOperationException("The engine stand-in did not become healthy.");
             }

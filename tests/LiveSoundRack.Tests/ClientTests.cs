@@ -1,0 +1,103 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using LiveSoundRack.Client;
+using LiveSoundRack.Client.Services;
+using Xunit;
+
+namespace LiveSoundRack.Tests
+{
+    public sealed class ClientTests
+    {
+        [Fact]
+        public void LaunchOptionsChooseTheModeAndItsPolicy()
+        {
+            ClientLaunchOptions options;
+            string error;
+            Assert.True(ClientLaunchOptions.TryParse(new[] { "--REMOTE" }, out options, out error));
+            var remote = new ClientExecutionPolicy(options.ExecutionMode);
+            Assert.Equal(@"Local\LiveSoundRack.Client.ForcedRemote", remote.MutexName);
+            Assert.Equal("LiveSoundRack Client [Remote Mode]", remote.WindowTitleBase);
+            Assert.Equal("ForcedRemote", remote.ProfileName);
+            Assert.False(remote.AllowAutomaticDiscoveredServerFallback);
+
+            Assert.True(ClientLaunchOptions.TryParse(null, out options, out error));
+            var automatic = new ClientExecutionPolicy(options.ExecutionMode);
+            Assert.Equal(@"Local\LiveSoundRack.Client", automatic.MutexName);
+            Assert.True(automatic.AllowAutomaticDiscoveredServerFallback);
+
+            Assert.False(ClientLaunchOptions.TryParse(new[] { "--remote", "--debug" }, out options, out error));
+            Assert.Equal("Unsupported command-line option: --debug", error);
+            Assert.Throws<ArgumentOutOfRangeException>(() => new ClientExecutionPolicy((ClientExecutionMode)7));
+        }
+
+        [Fact]
+        public void ServerAddressesAreNormalizedAndShown()
+        {
+            Assert.Equal("http://192.168.1.20:21011", ServerEndpointSettings.NormalizeAddress(" 192.168.1.20 "));
+            Assert.Equal("https://stage:21011", ServerEndpointSettings.NormalizeAddress("HTTPS://stage/"));
+            Assert.Equal("http://[::1]:21011", ServerEndpointSettings.NormalizeAddress("::1"));
+            Assert.Equal("http://stage:8080", ServerEndpointSettings.NormalizeAddress("stage:8080"));
+            Assert.Null(ServerEndpointSettings.NormalizeAddress("ftp://stage"));
+            Assert.Null(ServerEndpointSettings.NormalizeAddress("  "));
+            Assert.Equal("127.0.0.1:21011", ServerEndpointSettings.FormatEndpointAuthority("http://127.0.0.1:21011"));
+            Assert.Equal("stage", ServerEndpointSettings.FormatEndpointAuthority("http://stage:80"));
+            Assert.Equal("http://stage:21010", ServerEndpointSettings.BuildSupervisorAddress("stage:9000"));
+            Assert.True(ServerEndpointSettings.IsTransportLocal("localhost"));
+        }
+
+        [Fact]
+        public void DiscoveryDatagramOnLoopbackReachesTheEvent()
+        {
+            using (var discovery = new ServerDiscoveryService())
+            using (var received = new ManualResetEventSlim())
+            using (var sender = new UdpClient())
+            {
+                ServerDiscoveredEventArgs discovered = null;
+                discovery.ServerDiscovered += (source, args) => { discovered = args; received.Set(); };
+                discovery.Start();
+                byte[] datagram = Encoding.UTF8.GetBytes("{\"type\":\"livesoundrack.supervisor\",\"displayName\":\"FOH\",\"host\":\"10.0.0.5\",\"apiPort\":21050}");
+                for (int attempt = 0; attempt < 20 && !received.IsSet; attempt++)
+                {
+                    sender.Send(datagram, datagram.Length, "127.0.0.1", ServerDiscoveryService.DiscoveryPort);
+                    received.Wait(250);
+                }
+
+                Assert.NotNull(discovered);
+                Assert.Equal("http://10.0.0.5:21050", discovered.Address);
+                Assert.Equal("http://10.0.0.5:21010", discovered.SupervisorAddress);
+                Assert.Equal("FOH", discovered.Message.DisplayName);
+            }
+        }
+
+        [Fact]
+        public void SameOriginAndNonWebLinksStayInTheClient()
+        {
+            Assert.False(ClientNavigation.TryOpenExternalBrowser("http://stage:21011/rack", "http://STAGE:21011/", null));
+            Assert.False(ClientNavigation.TryOpenExternalBrowser("LiveSoundRack-Editor://open", "http://stage:21011/", null));
+            Assert.False(ClientNavigation.TryOpenExternalBrowser("/relative", "http://stage:21011/", null));
+        }
+
+        [Theory]
+        [InlineData("LiveSoundRack-Editor://close?server=127.0.0.1", "Unsupported LiveSoundRack editor URL action.")]
+        [InlineData("LiveSoundRack-Editor://open?rack=0", "Missing server address in editor URL.")]
+        [InlineData("LiveSoundRack-Editor://open?server=127.0.0.1&rack=0&rackId=0&slot=0&slotId=1&slotInstanceId=1", "Invalid stable Rack or slot identity in editor URL.")]
+        public void MalformedEditorLinksAreRefused(string link, string expected)
+        {
+            Assert.True(OriginalEditorCoordinator.IsEditorUri(link));
+            Assert.Equal(expected, OpenEditor(link));
+        }
+
+        internal static string OpenEditor(string link)
+        {
+            string failure = null;
+            using (var reported = new ManualResetEventSlim())
+            {
+                OriginalEditorCoordinator.Open(link, message => { failure = message; reported.Set(); });
+                reported.Wait(15000);
+            }
+            return failure;
+        }
+    }
+}
