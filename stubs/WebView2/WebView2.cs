@@ -111,7 +111,11 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
-        public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
+        public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed
+        {
+            add { }
+            remove { }
+        }
         public event EventHandler<object> DocumentTitleChanged;
 
         public string Source { get; private set; }
