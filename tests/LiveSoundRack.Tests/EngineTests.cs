@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -58,6 +59,26 @@ namespace LiveSoundRack.Tests
         }
 
         [Fact]
+        public void PrewarmStateFollowsTheMarkerFileThroughThePluginDomain()
+        {
+            using (var client = new TrayServerApiClient())
+            {
+                client.GetServerState(5000);
+                engine.ProcessManager.WriteWavesLivePrewarmMarker(new ServerProcessManager.WavesLivePrewarmMarkerRecord { schema = 1, state = "preparing", attemptId = "attempt-1" });
+                try
+                {
+                    Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesLivePrewarmAttemptId == "attempt-1"));
+                    Assert.Equal("preparing", client.GetServerState(5000).Settings.WavesLivePrewarmState);
+                }
+                finally
+                {
+                    File.Delete(engine.ProcessManager.WavesLivePrewarmMarkerPath);
+                }
+                Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesLivePrewarmState == string.Empty));
+            }
+        }
+
+        [Fact]
         public void EditorLinkOfThePageResolvesAndAWrongIdentityIsRefused()
         {
             string page;
@@ -106,6 +127,15 @@ namespace LiveSoundRack.Tests
                 Assert.Equal("completed", WaitForTerminalState(coordinator));
             }
             Assert.NotEqual(current.ProcessId, engine.ProcessManager.RefreshServerIdentity().Identity.ProcessId);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int attempt = 0; attempt < 100 && !condition(); attempt++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
         }
 
         private static string WaitForTerminalState(ServerRecoveryCoordinator coordinator)
