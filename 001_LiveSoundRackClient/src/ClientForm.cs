@@ -533,6 +533,7 @@ namespace LiveSoundRack.Client
             // The selection and typed text are saved first because clearing the items resets both.
             string selected = GetSelectedServerAddress();
             string typed = serverComboBox.Text;
+            bool addressTyped = IsAddressTyped();
             serverComboBox.BeginUpdate();
             try
             {
@@ -549,10 +550,10 @@ namespace LiveSoundRack.Client
                 }
 
                 // If the previous choice vanished, remote mode falls back to the first entry,
-                // while Automatic mode keeps whatever the user had typed.
+                // while Automatic mode, and any mode with typed text, keeps what the user typed.
                 if (!SelectServerChoice(selected))
                 {
-                    if (executionPolicy.IsForcedRemote && serverComboBox.Items.Count > 0)
+                    if (executionPolicy.IsForcedRemote && serverComboBox.Items.Count > 0 && !addressTyped)
                     {
                         serverComboBox.SelectedIndex = 0;
                     }
@@ -590,6 +591,15 @@ namespace LiveSoundRack.Client
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Text the user typed leaves no entry selected; it stays until the user connects or picks
+        /// an entry.
+        /// </summary>
+        private bool IsAddressTyped()
+        {
+            return serverComboBox.SelectedIndex < 0 && !string.IsNullOrWhiteSpace(serverComboBox.Text);
         }
 
         private void OnConnectClicked(object sender, EventArgs args)
@@ -637,7 +647,10 @@ namespace LiveSoundRack.Client
             connected = false;
             navigationInFlight = true;
             retryTimer.Stop();
-            SelectServerChoice(address);
+            if (!IsAddressTyped())
+            {
+                SelectServerChoice(address);
+            }
             ShowConnectionPanel("Connecting to " + ServerEndpointSettings.FormatEndpointAuthority(address) + "...");
             UpdateWindowTitle();
             browser.CoreWebView2.Navigate(BuildWebUiUrl(address));

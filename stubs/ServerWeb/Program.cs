@@ -129,7 +129,8 @@ namespace LiveSoundRack.Stubs
         }
 
         /// <summary>
-        /// The engine sees the Host the request was sent to, so the pages it writes name this server.
+        /// The engine listens on loopback only and refuses any other Host, so the Host the request
+        /// was sent to reaches it as X-Forwarded-Host, and the pages it writes name this server.
         /// </summary>
         private static void Forward(Stream stream, string method, string target, Dictionary<string, string> headers, byte[] body)
         {
@@ -138,7 +139,7 @@ namespace LiveSoundRack.Stubs
             request.KeepAlive = false;
             request.Timeout = 15000;
             string value;
-            if (headers.TryGetValue("Host", out value)) request.Host = value;
+            if (headers.TryGetValue("Host", out value)) request.Headers["X-Forwarded-Host"] = value;
             if (headers.TryGetValue("Content-Type", out value)) request.ContentType = value;
             if (method != "GET" && method != "HEAD")
             {

@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using LiveSoundRack.Client;
 using LiveSoundRack.Client.Services;
 using Xunit;
@@ -69,6 +70,56 @@ namespace LiveSoundRack.Tests
                 Assert.Equal("http://10.0.0.5:21010", discovered.SupervisorAddress);
                 Assert.Equal("FOH", discovered.Message.DisplayName);
             }
+        }
+
+        /// <summary>
+        /// In remote mode the first announcement selects its server. While that server is retried,
+        /// an address typed outlasts the retries and further announcements, and Connect uses it.
+        /// </summary>
+        [Fact]
+        public void TypedAddressOutlastsRetriesAndAnnouncementsUntilConnect()
+        {
+            using (var form = new ClientForm(new ClientExecutionPolicy(ClientExecutionMode.ForcedRemote)))
+            using (var sender = new UdpClient())
+            {
+                form.Show();
+                ComboBox box = FindControl<ComboBox>(form, control => true);
+                Button connect = FindControl<Button>(form, control => true);
+                byte[] datagram = Encoding.UTF8.GetBytes("{\"type\":\"livesoundrack.supervisor\",\"displayName\":\"FOH\",\"host\":\"10.0.0.5\",\"apiPort\":21011}");
+                Func<bool> announce = () => { sender.Send(datagram, datagram.Length, "127.0.0.1", ServerDiscoveryService.DiscoveryPort); return false; };
+                Assert.True(PumpUntil(() => announce() || (box.SelectedIndex == 0 && connect.Enabled), 10000));
+                connect.PerformClick();
+                Assert.True(PumpUntil(() => announce() || FindControl<Label>(form, label => label.Text.EndsWith("Retrying automatically...")) != null, 10000));
+
+                box.SelectedIndex = -1;
+                box.Text = "127.0.0.1:9";
+                PumpUntil(announce, 3000);
+                Assert.Equal("127.0.0.1:9", box.Text);
+                connect.PerformClick();
+                Assert.Equal("LiveSoundRack Client [Remote Mode] - 127.0.0.1:9", form.Text);
+                form.Close();
+            }
+        }
+
+        private static T FindControl<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in parent.Controls)
+            {
+                T found = child is T && match((T)child) ? (T)child : FindControl(child, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        private static bool PumpUntil(Func<bool> condition, int milliseconds)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            return condition();
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LiveSoundRack.StateProtocol;
+using LiveSoundRack.Stubs;
 using LiveSoundRack.Tray.Services;
 using Xunit;
 
@@ -59,37 +61,63 @@ namespace LiveSoundRack.Tests
         }
 
         [Fact]
-        public void PrewarmStateFollowsTheMarkerFileThroughThePluginDomain()
+        public void AudioStopsWhenTheDemoEndsAndStaysRefused()
+        {
+            var state = new EngineState(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            LsrbDomainId domain;
+            ulong revision;
+            Assert.Null(state.Apply("audio/start", out domain, out revision));
+            state.EndDemoIfDue(state.DemoEndsAtUtcMs - 1);
+            Assert.True(state.IsAudioRunning);
+
+            state.EndDemoIfDue(state.DemoEndsAtUtcMs);
+            Assert.False(state.IsAudioRunning);
+            Assert.Equal(EngineState.DemoEndedMessage, state.Apply("audio/start", out domain, out revision));
+        }
+
+        [Fact]
+        public void PendingPrewarmRestartsOnceIntoTheWarmupThenReportsReady()
         {
             using (var client = new TrayServerApiClient())
+            using (var coordinator = new ServerRecoveryCoordinator(engine.ProcessManager, engine.CoreControl))
             {
                 client.GetServerState(5000);
-                engine.ProcessManager.WriteWavesLivePrewarmMarker(new ServerProcessManager.WavesLivePrewarmMarkerRecord { schema = 1, state = "preparing", attemptId = "attempt-1" });
+                engine.ProcessManager.WriteWavesLivePrewarmMarker(new ServerProcessManager.WavesLivePrewarmMarkerRecord { schema = 1, state = "pending", attemptId = "attempt-1" });
                 try
                 {
-                    Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesLivePrewarmAttemptId == "attempt-1"));
-                    Assert.Equal("preparing", client.GetServerState(5000).Settings.WavesLivePrewarmState);
+                    Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesLivePrewarmState == "pending"));
+                    coordinator.RestartForPrewarmWhenIdle(delegate { Assert.True(client.StopServer().Accepted); }, 15000, 15000);
+
+                    Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesWarmupRunning));
+                    Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesWarmupMessage == "Your Waves plugins are ready."));
+                    Assert.False(engine.ProcessManager.IsWavesLivePrewarmMarkerPresent);
+                    Assert.Equal(string.Empty, client.GetServerState(5000).Settings.WavesLivePrewarmState);
                 }
                 finally
                 {
                     File.Delete(engine.ProcessManager.WavesLivePrewarmMarkerPath);
                 }
-                Assert.True(WaitFor(() => client.GetServerState(5000).Settings.WavesLivePrewarmState == string.Empty));
             }
         }
 
+        /// <summary>
+        /// Reached as localhost, the page still names this server, and loaded in standalone mode its
+        /// editor link takes the client's standalone path up to the missing editor host.
+        /// </summary>
         [Fact]
-        public void EditorLinkOfThePageResolvesAndAWrongIdentityIsRefused()
+        public void EditorLinkNamesTheHostReachedAndFollowsEditorMode()
         {
             string page;
             using (var web = new WebClient())
             {
-                page = web.DownloadString("http://127.0.0.1:21011/");
+                page = web.DownloadString("http://localhost:21011/?editorMode=standalone");
             }
             string link = WebUtility.HtmlDecode(Regex.Match(page, "href=\"(LiveSoundRack-Editor://[^\"]+)\"").Groups[1].Value);
-            Assert.StartsWith("LiveSoundRack-Editor://open?server=127.0.0.1%3A21011&rack=0&", link);
+            Assert.StartsWith("LiveSoundRack-Editor://open?server=localhost%3A21011&rack=0&", link);
+            Assert.EndsWith("&mode=standalone", link);
 
-            Assert.Equal("The selected Rack or slot identity changed. Open the plugin editor again.", ClientTests.OpenEditor(link.Replace("rackId=", "rackId=9")));
+            Assert.Equal("LiveSoundRack.Client.EditorHost.exe was not found next to LiveSoundRack.Client.exe.", ClientTests.OpenEditor(link));
+            Assert.Equal("The selected Rack or slot identity changed. Open the plugin editor again.", ClientTests.OpenEditor(link.Replace("rackId=", "rackId=9").Replace("&mode=standalone", string.Empty)));
         }
 
         [Fact]
@@ -129,9 +157,23 @@ namespace LiveSoundRack.Tests
             Assert.NotEqual(current.ProcessId, engine.ProcessManager.RefreshServerIdentity().Identity.ProcessId);
         }
 
+        /// <summary>
+        /// A server that is not answering yet, as during a restart, counts as not there yet.
+        /// </summary>
         private static bool WaitFor(Func<bool> condition)
         {
-            for (int attempt = 0; attempt < 100 && !condition(); attempt++)
+            Func<bool> answered = () =>
+            {
+                try
+                {
+                    return condition();
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            };
+            for (int attempt = 0; attempt < 100 && !answered(); attempt++)
             {
                 Thread.Sleep(100);
             }

@@ -31,7 +31,12 @@ namespace LiveSoundRack.Tray
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 bool launchedFromWindowsStartup = args.Any(argument => string.Equals(argument, WindowsStartupArgument, StringComparison.OrdinalIgnoreCase));
-                Application.Run(new TrayApplicationContext(showWidgetSignal, launchedFromWindowsStartup));
+                // Mono's Application.Run does not dispose the context when its loop ends, so the
+                // tray's shutdown runs here.
+                using (var context = new TrayApplicationContext(showWidgetSignal, launchedFromWindowsStartup))
+                {
+                    Application.Run(context);
+                }
             }
         }
     }
