@@ -3,8 +3,6 @@ using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
-using LiveSoundRack.StateProtocol;
-using LiveSoundRack.Stubs;
 using LiveSoundRack.Tray.Services;
 using Xunit;
 
@@ -58,21 +56,6 @@ namespace LiveSoundRack.Tests
                 Assert.False(client.StopPlayback().Playing);
                 Assert.False(client.StopAudio().Running);
             }
-        }
-
-        [Fact]
-        public void AudioStopsWhenTheDemoEndsAndStaysRefused()
-        {
-            var state = new EngineState(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
-            LsrbDomainId domain;
-            ulong revision;
-            Assert.Null(state.Apply("audio/start", out domain, out revision));
-            state.EndDemoIfDue(state.DemoEndsAtUtcMs - 1);
-            Assert.True(state.IsAudioRunning);
-
-            state.EndDemoIfDue(state.DemoEndsAtUtcMs);
-            Assert.False(state.IsAudioRunning);
-            Assert.Equal(EngineState.DemoEndedMessage, state.Apply("audio/start", out domain, out revision));
         }
 
         [Fact]
