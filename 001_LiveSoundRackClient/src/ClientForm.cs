@@ -276,10 +276,19 @@ namespace LiveSoundRack.Client
             };
             browserHost.Controls.Add(newBrowser);
             newBrowser.BringToFront();
-            await newBrowser.EnsureCoreWebView2Async(environment);
-            // Runs before any page script so the web UI can detect it is hosted in this shell; the
-            // observer covers documents whose root element does not exist yet.
-            await newBrowser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ClientPageIntegration.DocumentStartupScript);
+            try
+            {
+                await newBrowser.EnsureCoreWebView2Async(environment);
+                // Runs before any page script so the web UI can detect it is hosted in this shell; the
+                // observer covers documents whose root element does not exist yet.
+                await newBrowser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ClientPageIntegration.DocumentStartupScript);
+            }
+            catch
+            {
+                browserHost.Controls.Remove(newBrowser);
+                newBrowser.Dispose();
+                throw;
+            }
             ConfigureBrowser(newBrowser);
 
             // The old browser is removed only after the new one is ready, so the host is never
@@ -314,7 +323,7 @@ namespace LiveSoundRack.Client
             args.Cancel = true;
             try
             {
-                OriginalEditorCoordinator.Open(args.Uri, ReportOriginalEditorFailure);
+                OriginalEditorCoordinator.Open(args.Uri, ((CoreWebView2)sender).Source, ReportOriginalEditorFailure);
             }
             catch (Exception exception)
             {
@@ -360,6 +369,7 @@ namespace LiveSoundRack.Client
             if (args.IsSuccess)
             {
                 connected = true;
+                localNavigationFailed = false;
                 retryTimer.Stop();
                 HideConnectionPanel();
                 UpdateWindowTitle();

@@ -100,6 +100,7 @@ namespace LiveSoundRack.Client
             {
                 OriginalEditorCoordinator.Open(
                     args.Uri,
+                    ((CoreWebView2)sender).Source,
                     new Action<string>(this.ReportOriginalEditorFailure));
             }
             catch (Exception exception)

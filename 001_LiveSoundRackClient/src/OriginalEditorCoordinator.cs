@@ -39,7 +39,10 @@ namespace LiveSoundRack.Client
                 && string.Equals(uri.Scheme, ProtocolScheme, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static void Open(string protocolUri, Action<string> reportFailure)
+        /// <summary>
+        /// pageAddress is the page that holds the link; only the server that served it is contacted.
+        /// </summary>
+        public static void Open(string protocolUri, string pageAddress, Action<string> reportFailure)
         {
             if (!IsEditorUri(protocolUri))
             {
@@ -50,7 +53,7 @@ namespace LiveSoundRack.Client
             {
                 try
                 {
-                    LaunchFromProtocolUrl(protocolUri);
+                    LaunchFromProtocolUrl(protocolUri, pageAddress);
                 }
                 catch (Exception ex)
                 {
@@ -72,9 +75,18 @@ namespace LiveSoundRack.Client
             thread.Start();
         }
 
-        private static void LaunchFromProtocolUrl(string rawUrl)
+        private static void LaunchFromProtocolUrl(string rawUrl, string pageAddress)
         {
             ProtocolRequest request = ParseProtocolUrl(rawUrl);
+            // The API token and the editor host go only to the server whose page holds the link.
+            if (!Uri.TryCreate(pageAddress, UriKind.Absolute, out Uri page)
+                || !string.Equals(
+                    CanonicalizeServerIdentity(request.ServerAddress),
+                    CanonicalizeServerIdentity(page.Scheme + "://" + page.Host + ":" + page.Port.ToString(CultureInfo.InvariantCulture)),
+                    StringComparison.Ordinal))
+            {
+                throw new InvalidOperationException("The editor link names another server than the page it is on.");
+            }
 
             if (!request.ForceStandalone && TryOpenServerOwnedEditor(request))
             {
@@ -432,7 +444,7 @@ namespace LiveSoundRack.Client
                         unavailableAge = null;
                         delayMilliseconds = StandaloneSupervisorMinimumDelayMilliseconds;
                     }
-                    catch (InvalidOperationException)
+                    catch (Exception ex) when (ex is InvalidOperationException || ex is ServerCommunicationException)
                     {
                         if (unavailableAge == null && hostHasExited)
                         {

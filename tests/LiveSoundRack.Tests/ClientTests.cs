@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -101,6 +102,41 @@ namespace LiveSoundRack.Tests
             }
         }
 
+        /// <summary>
+        /// In Automatic mode the local server fails first and answers on a retry; a network server
+        /// announced after that does not take the client away from it.
+        /// </summary>
+        [Fact]
+        public void LocalServerThatAnswersOnARetryIsKeptWhenAServerIsAnnounced()
+        {
+            // As EngineFixture sets it: the engine tests reach this port later from this process.
+            ServicePointManager.DefaultConnectionLimit = 64;
+            using (var form = new ClientForm(new ClientExecutionPolicy(ClientExecutionMode.Automatic)))
+            using (var sender = new UdpClient())
+            using (var local = new HttpListener())
+            {
+                form.Show();
+                Label status = null;
+                Assert.True(PumpUntil(() => (status = FindControl<Label>(form, label => label.Text.EndsWith("Retrying automatically..."))) != null, 10000));
+                local.Prefixes.Add("http://127.0.0.1:21011/");
+                local.Start();
+                local.BeginGetContext(result =>
+                {
+                    using (HttpListenerResponse response = local.EndGetContext(result).Response)
+                    {
+                        byte[] page = Encoding.UTF8.GetBytes("<html><title>LiveSoundRack</title></html>");
+                        response.OutputStream.Write(page, 0, page.Length);
+                    }
+                }, null);
+                Assert.True(PumpUntil(() => !status.Visible, 10000));
+
+                byte[] datagram = Encoding.UTF8.GetBytes("{\"type\":\"livesoundrack.supervisor\",\"displayName\":\"FOH\",\"host\":\"10.0.0.5\",\"apiPort\":21011}");
+                PumpUntil(() => { sender.Send(datagram, datagram.Length, "127.0.0.1", ServerDiscoveryService.DiscoveryPort); return false; }, 3000);
+                Assert.Equal("LiveSoundRack Client - 127.0.0.1:21011", form.Text);
+                form.Close();
+            }
+        }
+
         private static T FindControl<T>(Control parent, Func<T, bool> match) where T : Control
         {
             foreach (Control child in parent.Controls)
@@ -134,6 +170,7 @@ namespace LiveSoundRack.Tests
         [InlineData("LiveSoundRack-Editor://close?server=127.0.0.1", "Unsupported LiveSoundRack editor URL action.")]
         [InlineData("LiveSoundRack-Editor://open?rack=0", "Missing server address in editor URL.")]
         [InlineData("LiveSoundRack-Editor://open?server=127.0.0.1&rack=0&rackId=0&slot=0&slotId=1&slotInstanceId=1", "Invalid stable Rack or slot identity in editor URL.")]
+        [InlineData("LiveSoundRack-Editor://open?server=10.0.0.5&rack=0&rackId=1&slot=0&slotId=1&slotInstanceId=1", "The editor link names another server than the page it is on.")]
         public void MalformedEditorLinksAreRefused(string link, string expected)
         {
             Assert.True(OriginalEditorCoordinator.IsEditorUri(link));
@@ -145,7 +182,7 @@ namespace LiveSoundRack.Tests
             string failure = null;
             using (var reported = new ManualResetEventSlim())
             {
-                OriginalEditorCoordinator.Open(link, message => { failure = message; reported.Set(); });
+                OriginalEditorCoordinator.Open(link, "http://127.0.0.1:21011/", message => { failure = message; reported.Set(); });
                 reported.Wait(15000);
             }
             return failure;

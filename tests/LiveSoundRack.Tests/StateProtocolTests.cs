@@ -63,6 +63,7 @@ namespace LiveSoundRack.Tests
         {
             var store = new DomainDeltaStore();
             Assert.Equal(DomainDeltaApplyResult.SnapshotRequired, store.ApplyDelta(AudioDelta(2, 1, 9)));
+            Assert.Equal(DomainDeltaApplyResult.SnapshotRequired, store.ApplyDelta(VirtualInputRemoveDelta()));
             Assert.True(store.InstallCheckpoint(StateDomain.Core, CoreSnapshot(1, 9)));
 
             Assert.Equal(DomainDeltaApplyResult.Applied, store.ApplyDelta(AudioDelta(2, 1, 9)));
@@ -85,6 +86,23 @@ namespace LiveSoundRack.Tests
         {
             var builder = new LsrbMessageBuilder(LsrbMessageKind.Delta, LsrbDomainId.Core, revision, baseRevision, epoch);
             LsrbMessageBuilder.Put(builder.AddReplace(LsrbDeltaOperationType.AudioStatusReplace, LsrbProtocol.AudioStatusRecord, LsrbStride.AudioStatusRecord), 0, 1, 8);
+            return builder.Build();
+        }
+
+        /// <summary>
+        /// A keyed remove of virtual input 7 that carries no payload section.
+        /// </summary>
+        private static byte[] VirtualInputRemoveDelta()
+        {
+            var builder = new LsrbMessageBuilder(LsrbMessageKind.Delta, LsrbDomainId.Playback, 2, 1, 9);
+            byte[] meta = builder.AddSection(LsrbProtocol.DeltaMeta, LsrbStride.DeltaMeta, 1);
+            LsrbMessageBuilder.Put(meta, 0, LsrbProtocol.DeltaFormatVersion, 2);
+            LsrbMessageBuilder.Put(meta, 2, LsrbProtocol.DeltaOperationRecordVersion, 2);
+            LsrbMessageBuilder.Put(meta, 8, 1, 4);
+            byte[] operation = builder.AddSection(LsrbProtocol.OperationRecord, LsrbStride.OperationRecord, 1);
+            LsrbMessageBuilder.Put(operation, 0, (ushort)LsrbDeltaOperationType.VirtualInputRemove, 2);
+            LsrbMessageBuilder.Put(operation, 2, LsrbProtocol.DeltaOperationRecordVersion, 2);
+            LsrbMessageBuilder.Put(operation, 8, 7, 8);
             return builder.Build();
         }
 

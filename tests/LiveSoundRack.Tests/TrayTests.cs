@@ -33,7 +33,7 @@ namespace LiveSoundRack.Tests
         }
 
         [Fact]
-        public void SupervisorServiceAnswersStatusAndRefusesOtherRoutesAndMethods()
+        public void SupervisorServiceAnswersStatusAndRefusesOtherRoutesMethodsAndPages()
         {
             var coordinator = new FixedAdmission { Accepted = true };
             using (var server = new SupervisorHttpServer(new FixedStatus(), coordinator, IPAddress.Loopback, 0, 2000))
@@ -46,8 +46,11 @@ namespace LiveSoundRack.Tests
                 Send(root + "/api/supervisor/status", "DELETE", (HttpStatusCode)405);
                 Assert.Contains("\"accepted\":true", Send(root + "/api/supervisor/server/force-restart", "POST", HttpStatusCode.Accepted));
                 Assert.Equal(ServerRecoveryKind.ForceRestart, coordinator.Kind);
+                Send(root + "/api/supervisor/status", "GET", HttpStatusCode.Forbidden, "http://example.com");
+                Send(root + "/api/supervisor/server/restart", "POST", HttpStatusCode.Forbidden, "http://example.com");
+                Assert.Equal(ServerRecoveryKind.ForceRestart, coordinator.Kind);
                 coordinator.Accepted = false;
-                Send(root + "/api/supervisor/server/restart", "POST", HttpStatusCode.Conflict);
+                Send(root + "/api/supervisor/server/restart", "POST", HttpStatusCode.Conflict, "http://127.0.0.1:21011");
             }
         }
 
@@ -69,10 +72,11 @@ namespace LiveSoundRack.Tests
             return root.Controls.Cast<Control>().SelectMany(control => control.Controls.Cast<Control>()).OfType<CheckBox>().Single(box => box.Text == text);
         }
 
-        private static string Send(string url, string method, HttpStatusCode expected)
+        private static string Send(string url, string method, HttpStatusCode expected, string origin = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            if (origin != null) request.Headers["Origin"] = origin;
             if (method == "POST") request.ContentLength = 0;
             HttpWebResponse response;
             try

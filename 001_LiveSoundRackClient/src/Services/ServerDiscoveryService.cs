@@ -34,7 +34,8 @@ namespace LiveSoundRack.Client.Services
             }
 
             this.cancellation = new CancellationTokenSource();
-            this.worker = Task.Run(delegate { this.Run(this.cancellation.Token); });
+            CancellationToken token = this.cancellation.Token;
+            this.worker = Task.Run(delegate { this.Run(token); });
         }
 
         public void Stop()

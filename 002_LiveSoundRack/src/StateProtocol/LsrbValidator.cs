@@ -544,7 +544,7 @@ namespace LiveSoundRack.StateProtocol
                 case LsrbDeltaOperationType.PlaybackMetaReplace: return Contract(LsrbDomainId.Playback, 5121, false, true, false);
                 case LsrbDeltaOperationType.RingLaneUpsert: return Contract(LsrbDomainId.Playback, 5122, false, false, false);
                 case LsrbDeltaOperationType.VirtualInputUpsert: return Contract(LsrbDomainId.Playback, 5123, false, false, false);
-                case LsrbDeltaOperationType.VirtualInputRemove: return Contract(LsrbDomainId.Playback, 5123, false, false, false);
+                case LsrbDeltaOperationType.VirtualInputRemove: return Contract(LsrbDomainId.Playback, 5123, true, false, false);
                 case LsrbDeltaOperationType.PlaylistUpsert: return Contract(LsrbDomainId.Playback, 5124, false, false, true);
                 case LsrbDeltaOperationType.PlaylistRemove: return Contract(LsrbDomainId.Playback, 5124, false, false, true);
                 case LsrbDeltaOperationType.ItemUpsert: return Contract(LsrbDomainId.Playback, 5125, false, false, true);

@@ -1079,14 +1079,21 @@ namespace LiveSoundRack.Tray
         }
 
         /// <summary>
-        /// Requires a connected Core, because the stop goes through the control API. A stop command
-        /// that Core rejects throws, so the caller reports it.
+        /// A connected Core is stopped through the control API; a stop command that Core rejects
+        /// throws, so the caller reports it. A running Core that does not answer is ended by its
+        /// exact process identity.
         /// </summary>
         private void StopServerByCommand()
         {
             if (!serverConnected)
             {
-                throw new InvalidOperationException("Server is not connected; graceful stop command cannot be sent.");
+                if (!processManager.IsServerProcessRunning)
+                {
+                    throw new InvalidOperationException("Server is not connected; graceful stop command cannot be sent.");
+                }
+
+                recoveryCoordinator.StopLocalServer(processManager.StopServer, GracefulServerStopTimeoutMilliseconds);
+                return;
             }
 
             recoveryCoordinator.StopLocalServer(

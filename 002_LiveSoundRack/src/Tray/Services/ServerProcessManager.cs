@@ -135,7 +135,7 @@ namespace LiveSoundRack.Tray.Services
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Stamped here so every write records when the tray last touched the marker,
             // overwriting any caller value.
-            marker.updatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            marker.updatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
             // The process id in the temp name keeps two tray instances from writing the same temp
             // file.
             string tempPath = path + ".tray." + Process.GetCurrentProcess().Id + ".tmp";

@@ -160,7 +160,7 @@ namespace LiveSoundRack.Tray.Services
 
         private static string Utc(DateTime value)
         {
-            return value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            return value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -17,6 +17,7 @@ namespace LiveSoundRack.Tray.Services
         private readonly IServerRecoveryAdmissionController coordinator;
         private readonly TcpListener listener;
         private readonly int readTimeoutMilliseconds;
+        private readonly string apiToken = Environment.GetEnvironmentVariable("LIVESOUNDRACK_API_TOKEN");
         private readonly Thread thread;
         private volatile bool stopping;
 
@@ -120,6 +121,14 @@ namespace LiveSoundRack.Tray.Services
                     return;
                 }
 
+                // A web page may call this service only when it was served by this same host.
+                string origin;
+                if (request.Headers.TryGetValue("Origin", out origin) && !IsSameHostOrigin(origin, request))
+                {
+                    Write(stream, 403, Error("forbidden-origin", "Supervisor requests from other web pages are not allowed."));
+                    return;
+                }
+
                 if (request.Method == "OPTIONS")
                 {
                     Write(stream, 204, string.Empty);
@@ -134,6 +143,13 @@ namespace LiveSoundRack.Tray.Services
 
                 if ((standardRoute || forceRoute) && request.Method == "POST")
                 {
+                    // A restart from another machine must carry the server's API token.
+                    if (!IPAddress.IsLoopback(((IPEndPoint)client.Client.RemoteEndPoint).Address) && !HasApiToken(request))
+                    {
+                        Write(stream, 403, Error("forbidden", "A restart from another machine needs the server's API token."));
+                        return;
+                    }
+
                     ServerRecoveryAdmission admission = coordinator.TryBeginRecovery(forceRoute ? ServerRecoveryKind.ForceRestart : ServerRecoveryKind.Restart);
                     Write(stream, admission.Accepted ? 202 : 409, Admission(admission));
                     return;
@@ -141,6 +157,25 @@ namespace LiveSoundRack.Tray.Services
 
                 Write(stream, 405, Error("method-not-allowed", "HTTP method is not allowed for this route."));
             }
+        }
+
+        private static bool IsSameHostOrigin(string origin, SupervisorHttpRequest request)
+        {
+            string host;
+            Uri originUri;
+            Uri hostUri;
+            return request.Headers.TryGetValue("Host", out host)
+                && Uri.TryCreate(origin, UriKind.Absolute, out originUri)
+                && Uri.TryCreate("http://" + host, UriKind.Absolute, out hostUri)
+                && string.Equals(originUri.Host, hostUri.Host, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private bool HasApiToken(SupervisorHttpRequest request)
+        {
+            string token;
+            return !string.IsNullOrEmpty(apiToken)
+                && request.Headers.TryGetValue("X-LSR-Token", out token)
+                && string.Equals(token, apiToken, StringComparison.Ordinal);
         }
 
         private static string Error(string code, string error)
@@ -177,6 +212,7 @@ namespace LiveSoundRack.Tray.Services
                     case 202: statusText = "Accepted"; break;
                     case 204: statusText = "No Content"; break;
                     case 400: statusText = "Bad Request"; break;
+                    case 403: statusText = "Forbidden"; break;
                     case 404: statusText = "Not Found"; break;
                     case 405: statusText = "Method Not Allowed"; break;
                     case 408: statusText = "Request Timeout"; break;

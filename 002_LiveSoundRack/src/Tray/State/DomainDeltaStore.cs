@@ -103,14 +103,16 @@ namespace LiveSoundRack.Tray.State
                 return false;
 
             LsrbReader reader;
+            StableState installedState;
             try
             {
                 reader = new LsrbReader(
                     bytes,
                     LsrbMessageKind.Snapshot,
                     (LsrbDomainId)(byte)expectedDomain);
+                installedState = StableState.FromCheckpoint(expectedDomain, reader);
             }
-            catch (LsrbFormatException)
+            catch (Exception ex) when (ex is LsrbFormatException || ex is OverflowException)
             {
                 return false;
             }
@@ -145,7 +147,7 @@ namespace LiveSoundRack.Tray.State
                 checkpointRecordCount = CountCheckpointRecords(expectedDomain, reader);
                 overlay = new Dictionary<string, OverlayEntry>(StringComparer.Ordinal);
                 overlayBytes = 0;
-                stableState = StableState.FromCheckpoint(expectedDomain, reader);
+                stableState = installedState;
                 compactedRecordCount = 0;
                 return true;
             }
