@@ -1,11 +1,8 @@
 using System;
 using System.Drawing;
-using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using LiveSoundRack.Tray.Services;
 using Timer = System.Windows.Forms.Timer;
 
@@ -538,7 +535,7 @@ namespace LiveSoundRack.Tray
             var coreOwnedBlockingWarmup = connected && settings != null && settings.WavesWarmupRunning;
             var markerPresent = processManager.IsWavesLivePrewarmMarkerPresent;
             var markerState = settings != null ? settings.WavesLivePrewarmState : null;
-            LiveSoundRack.Tray.Services.ServerProcessManager.WavesLivePrewarmMarkerRecord marker;
+            ServerProcessManager.WavesLivePrewarmMarkerRecord marker;
             var markerAvailable = processManager.TryReadWavesLivePrewarmMarker(out marker);
             // In the "pending" state the tray itself performs the restart, and only once per
             // attempt id.
@@ -796,7 +793,7 @@ namespace LiveSoundRack.Tray
         {
             try
             {
-                LiveSoundRack.Tray.Services.ServerProcessManager.WavesLivePrewarmMarkerRecord marker;
+                ServerProcessManager.WavesLivePrewarmMarkerRecord marker;
                 if (!processManager.TryReadWavesLivePrewarmMarker(out marker) ||
                     marker == null ||
                     !string.Equals(marker.attemptId, attemptId, StringComparison.Ordinal) ||
@@ -818,7 +815,7 @@ namespace LiveSoundRack.Tray
         /// process id.
         /// </summary>
         private static bool MarkerMatchesConnectedCore(
-            LiveSoundRack.Tray.Services.ServerProcessManager.WavesLivePrewarmMarkerRecord marker,
+            ServerProcessManager.WavesLivePrewarmMarkerRecord marker,
             TrayCoreStateDto status)
         {
             return marker != null &&
@@ -836,7 +833,7 @@ namespace LiveSoundRack.Tray
         /// a reason.
         /// </summary>
         private bool ValidateExpectedLivePrewarmExit(
-            LiveSoundRack.Tray.Services.ServerProcessManager.WavesLivePrewarmMarkerRecord marker,
+            ServerProcessManager.WavesLivePrewarmMarkerRecord marker,
             out string failure)
         {
             failure = "Server.Core exit identity did not match the active Waves Prewarm attempt.";

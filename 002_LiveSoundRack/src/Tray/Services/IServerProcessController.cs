@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace LiveSoundRack.Tray.Services
 {

@@ -1,7 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 namespace LiveSoundRack.Tray.Services
 {

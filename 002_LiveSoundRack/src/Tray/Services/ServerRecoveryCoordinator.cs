@@ -31,7 +31,7 @@ namespace LiveSoundRack.Tray.Services
         private bool stopping;
 
         public ServerRecoveryCoordinator(ServerProcessManager processManager, SupervisorCoreControlClient coreControlClient)
-            : this((IServerProcessController)processManager, (ISupervisorCoreControl)coreControlClient, ServerRecoveryTimeouts.Production())
+            : this(processManager, coreControlClient, ServerRecoveryTimeouts.Production())
         {
         }
 
