@@ -234,7 +234,7 @@ namespace LiveSoundRack.Client
             }
 
             RefreshServerChoices();
-            NavigateToServer("http://127.0.0.1:21011");
+            NavigateToServer(ServerEndpointSettings.DefaultLocalAddress);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace LiveSoundRack.Client
                 serverComboBox.Items.Clear();
                 if (!executionPolicy.IsForcedRemote)
                 {
-                    serverComboBox.Items.Add(ServerEndpoint.Local("http://127.0.0.1:21011"));
+                    serverComboBox.Items.Add(ServerEndpoint.Local(ServerEndpointSettings.DefaultLocalAddress));
                 }
                 foreach (ServerEndpoint endpoint in discoveredServers.Values
                     .OrderBy(entry => entry.Endpoint.DisplayName)

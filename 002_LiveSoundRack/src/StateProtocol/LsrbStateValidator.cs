@@ -66,11 +66,11 @@ namespace LiveSoundRack.StateProtocol
             // Seven sections are required: the five below and two more not named here; with the
             // exact count, no extra sections slip through.
             RequireSectionCount(reader, 7, "Rack");
-            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.RackMeta, 48, "RackMeta");
-            LsrbSection racks = reader.RequireSection(LsrbProtocol.RackRecord, 96);
-            LsrbSection layouts = reader.RequireSection(LsrbProtocol.SlotLayoutRecord, 24);
-            LsrbSection slots = reader.RequireSection(LsrbProtocol.SlotRecord, 176);
-            LsrbSection parameters = reader.RequireSection(LsrbProtocol.ParameterOverrideRecord, 32);
+            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.RackMeta, LsrbStride.RackMeta, "RackMeta");
+            LsrbSection racks = reader.RequireSection(LsrbProtocol.RackRecord, LsrbStride.RackRecord);
+            LsrbSection layouts = reader.RequireSection(LsrbProtocol.SlotLayoutRecord, LsrbStride.SlotLayoutRecord);
+            LsrbSection slots = reader.RequireSection(LsrbProtocol.SlotRecord, LsrbStride.SlotRecord);
+            LsrbSection parameters = reader.RequireSection(LsrbProtocol.ParameterOverrideRecord, LsrbStride.ParameterOverrideRecord);
 
             int metaRecord = reader.RecordOffset(meta, 0);
             RequireFlags(reader.ReadUInt32(metaRecord), 0x1u, "RackMeta flags");
@@ -158,9 +158,9 @@ namespace LiveSoundRack.StateProtocol
             // Three sections are expected; RoutingMeta and the two route sections account for all
             // of them.
             RequireSectionCount(reader, 3, "Routing");
-            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.RoutingMeta, 24, "RoutingMeta");
-            LsrbSection inputs = reader.RequireSection(LsrbProtocol.InputRouteRecord, 32);
-            LsrbSection outputs = reader.RequireSection(LsrbProtocol.OutputRouteRecord, 32);
+            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.RoutingMeta, LsrbStride.RoutingMeta, "RoutingMeta");
+            LsrbSection inputs = reader.RequireSection(LsrbProtocol.InputRouteRecord, LsrbStride.InputRouteRecord);
+            LsrbSection outputs = reader.RequireSection(LsrbProtocol.OutputRouteRecord, LsrbStride.OutputRouteRecord);
             int record = reader.RecordOffset(meta, 0);
             RequireZero(reader.ReadUInt64(record + 16), "RoutingMeta reserved");
             if (Count(reader.ReadUInt32(record + 8), "input count") != inputs.RecordCount ||
@@ -188,10 +188,10 @@ namespace LiveSoundRack.StateProtocol
             // Six sections are expected, but only four are fetched here; the remaining two are
             // covered only by the total count.
             RequireSectionCount(reader, 6, "Plugin");
-            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.PluginMeta, 144, "PluginMeta");
-            LsrbSection entries = reader.RequireSection(LsrbProtocol.PluginCatalogRecord, 48);
-            LsrbSection folders = reader.RequireSection(LsrbProtocol.SearchFolderRecord, 8);
-            LsrbSection hosts = reader.RequireSection(LsrbProtocol.IsolationHostRecord, 80);
+            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.PluginMeta, LsrbStride.PluginMeta, "PluginMeta");
+            LsrbSection entries = reader.RequireSection(LsrbProtocol.PluginCatalogRecord, LsrbStride.PluginCatalogRecord);
+            LsrbSection folders = reader.RequireSection(LsrbProtocol.SearchFolderRecord, LsrbStride.SearchFolderRecord);
+            LsrbSection hosts = reader.RequireSection(LsrbProtocol.IsolationHostRecord, LsrbStride.IsolationHostRecord);
             int m = reader.RecordOffset(meta, 0);
             RequireFlags(reader.ReadUInt64(m), 0x07FF, "PluginMeta flags");
             ValidateStrings(reader, m, PluginMetaStrings);
@@ -229,12 +229,12 @@ namespace LiveSoundRack.StateProtocol
         private static void ValidatePlayback(LsrbReader reader)
         {
             RequireSectionCount(reader, 8, "Playback");
-            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.PlaybackMeta, 192, "PlaybackMeta");
-            LsrbSection lanes = reader.RequireSection(LsrbProtocol.RingLaneRecord, 72);
-            LsrbSection inputs = reader.RequireSection(LsrbProtocol.VirtualInputRecord, 16);
-            LsrbSection playlists = reader.RequireSection(LsrbProtocol.PlaylistRecord, 40);
-            LsrbSection items = reader.RequireSection(LsrbProtocol.ItemRecord, 96);
-            LsrbSection waveforms = reader.RequireSection(LsrbProtocol.WaveformRecord, 32);
+            LsrbSection meta = RequireSingleton(reader, LsrbProtocol.PlaybackMeta, LsrbStride.PlaybackMeta, "PlaybackMeta");
+            LsrbSection lanes = reader.RequireSection(LsrbProtocol.RingLaneRecord, LsrbStride.RingLaneRecord);
+            LsrbSection inputs = reader.RequireSection(LsrbProtocol.VirtualInputRecord, LsrbStride.VirtualInputRecord);
+            LsrbSection playlists = reader.RequireSection(LsrbProtocol.PlaylistRecord, LsrbStride.PlaylistRecord);
+            LsrbSection items = reader.RequireSection(LsrbProtocol.ItemRecord, LsrbStride.ItemRecord);
+            LsrbSection waveforms = reader.RequireSection(LsrbProtocol.WaveformRecord, LsrbStride.WaveformRecord);
             // There are always exactly two lanes and two waveforms, and each one's kind field must
             // equal its index, 0 or 1.
             if (lanes.RecordCount != 2 || waveforms.RecordCount != 2) throw new LsrbFormatException("Playback fixed lane/waveform cardinality is invalid.");
@@ -295,22 +295,22 @@ namespace LiveSoundRack.StateProtocol
             // Eighteen sections are expected; sixteen are fetched here, and the rest are only
             // counted.
             RequireSectionCount(reader, 18, "Core");
-            LsrbSection identity = RequireSingleton(reader, LsrbProtocol.CoreIdentityRecord, 48, "CoreIdentity");
-            LsrbSection startup = RequireSingleton(reader, LsrbProtocol.StartupLicenseRecord, 80, "StartupLicense");
-            LsrbSection audio = RequireSingleton(reader, LsrbProtocol.AudioStatusRecord, 80, "AudioStatus");
-            LsrbSection asio = RequireSingleton(reader, LsrbProtocol.AsioStateRecord, 160, "AsioState");
-            LsrbSection devices = reader.RequireSection(LsrbProtocol.AsioDeviceRecord, 96);
-            LsrbSection channelNames = reader.RequireSection(LsrbProtocol.AsioChannelNameRef, 8);
-            LsrbSection sampleRates = reader.RequireSection(LsrbProtocol.AsioSampleRate, 8);
-            LsrbSection bufferSizes = reader.RequireSection(LsrbProtocol.AsioBufferSize, 8);
-            LsrbSection record = RequireSingleton(reader, LsrbProtocol.RecordStateRecord, 128, "RecordState");
-            LsrbSection recordChannels = reader.RequireSection(LsrbProtocol.RecordChannelRecord, 24);
-            LsrbSection runtime = RequireSingleton(reader, LsrbProtocol.RuntimeMetaRecord, 16, "RuntimeMeta");
-            LsrbSection cpuCategories = reader.RequireSection(LsrbProtocol.CpuCategoryRecord, 32);
-            LsrbSection priorities = reader.RequireSection(LsrbProtocol.PriorityCategoryRecord, 16);
-            LsrbSection settings = RequireSingleton(reader, LsrbProtocol.SettingsRecord, 96, "Settings");
-            LsrbSection transition = RequireSingleton(reader, LsrbProtocol.ConsoleTransitionRecord, 64, "ConsoleTransition");
-            LsrbSection recent = reader.RequireSection(LsrbProtocol.RecentConsoleRecord, 16);
+            LsrbSection identity = RequireSingleton(reader, LsrbProtocol.CoreIdentityRecord, LsrbStride.CoreIdentityRecord, "CoreIdentity");
+            LsrbSection startup = RequireSingleton(reader, LsrbProtocol.StartupLicenseRecord, LsrbStride.StartupLicenseRecord, "StartupLicense");
+            LsrbSection audio = RequireSingleton(reader, LsrbProtocol.AudioStatusRecord, LsrbStride.AudioStatusRecord, "AudioStatus");
+            LsrbSection asio = RequireSingleton(reader, LsrbProtocol.AsioStateRecord, LsrbStride.AsioStateRecord, "AsioState");
+            LsrbSection devices = reader.RequireSection(LsrbProtocol.AsioDeviceRecord, LsrbStride.AsioDeviceRecord);
+            LsrbSection channelNames = reader.RequireSection(LsrbProtocol.AsioChannelNameRef, LsrbStride.AsioChannelNameRef);
+            LsrbSection sampleRates = reader.RequireSection(LsrbProtocol.AsioSampleRate, LsrbStride.AsioSampleRate);
+            LsrbSection bufferSizes = reader.RequireSection(LsrbProtocol.AsioBufferSize, LsrbStride.AsioBufferSize);
+            LsrbSection record = RequireSingleton(reader, LsrbProtocol.RecordStateRecord, LsrbStride.RecordStateRecord, "RecordState");
+            LsrbSection recordChannels = reader.RequireSection(LsrbProtocol.RecordChannelRecord, LsrbStride.RecordChannelRecord);
+            LsrbSection runtime = RequireSingleton(reader, LsrbProtocol.RuntimeMetaRecord, LsrbStride.RuntimeMetaRecord, "RuntimeMeta");
+            LsrbSection cpuCategories = reader.RequireSection(LsrbProtocol.CpuCategoryRecord, LsrbStride.CpuCategoryRecord);
+            LsrbSection priorities = reader.RequireSection(LsrbProtocol.PriorityCategoryRecord, LsrbStride.PriorityCategoryRecord);
+            LsrbSection settings = RequireSingleton(reader, LsrbProtocol.SettingsRecord, LsrbStride.SettingsRecord, "Settings");
+            LsrbSection transition = RequireSingleton(reader, LsrbProtocol.ConsoleTransitionRecord, LsrbStride.ConsoleTransitionRecord, "ConsoleTransition");
+            LsrbSection recent = reader.RequireSection(LsrbProtocol.RecentConsoleRecord, LsrbStride.RecentConsoleRecord);
 
             int p = reader.RecordOffset(identity, 0);
             ValidateStrings(reader, p, CoreIdentityStrings);

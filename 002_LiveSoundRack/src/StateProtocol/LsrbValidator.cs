@@ -81,18 +81,18 @@ namespace LiveSoundRack.StateProtocol
             if (bytes == null) throw new ArgumentNullException("bytes");
             // 64 bytes is the fixed header size. Checking it first lets the raw header reads below
             // skip bounds checks.
-            if (bytes.Length < 64) throw new LsrbFormatException("LSRB message is truncated.");
+            if (bytes.Length < LsrbProtocol.HeaderSize) throw new LsrbFormatException("LSRB message is truncated.");
 
-            if (bytes.Length > 67108864)
+            if (bytes.Length > LsrbProtocol.MaximumSnapshotBytes)
                 throw new LsrbFormatException("LSRB message exceeds the configured maximum.");
 
             buffer = bytes;
 
             if (bytes[0] != 'L' || bytes[1] != 'S' || bytes[2] != 'R' || bytes[3] != 'B')
                 throw new LsrbFormatException("LSRB magic is invalid.");
-            if (ReadUInt16Raw(4) != 1 || ReadUInt16Raw(6) != 0)
+            if (ReadUInt16Raw(4) != LsrbProtocol.ProtocolMajor || ReadUInt16Raw(6) != LsrbProtocol.ProtocolMinor)
                 throw new LsrbFormatException("LSRB protocol version is unsupported.");
-            if (ReadUInt16Raw(8) != 64)
+            if (ReadUInt16Raw(8) != LsrbProtocol.HeaderSize)
                 throw new LsrbFormatException("LSRB header size is invalid.");
 
             MessageKind = (LsrbMessageKind)bytes[10];
@@ -118,7 +118,7 @@ namespace LiveSoundRack.StateProtocol
             if (TotalSize != bytes.Length)
                 throw new LsrbFormatException("LSRB total size does not match the body length.");
             SchemaVersion = ReadUInt32Raw(20);
-            if (SchemaVersion != 1)
+            if (SchemaVersion != LsrbProtocol.SchemaVersion)
                 throw new LsrbFormatException("LSRB schema version is unsupported.");
             Revision = ReadUInt64Raw(24);
             BaseRevision = ReadUInt64Raw(32);
@@ -127,18 +127,18 @@ namespace LiveSoundRack.StateProtocol
 
             int count = ReadUInt16Raw(56);
             SectionCount = count;
-            if (count > 256)
+            if (count > LsrbProtocol.MaximumSectionCount)
                 throw new LsrbFormatException("LSRB section count exceeds the structural limit.");
             if (ReadUInt16Raw(58) != 0)
                 throw new LsrbFormatException("LSRB reserved header field is nonzero.");
             int directoryOffset = CheckedInt(ReadUInt32Raw(60), "LSRB directory offset");
-            if (directoryOffset != 64)
+            if (directoryOffset != LsrbProtocol.HeaderSize)
                 throw new LsrbFormatException("LSRB directory offset is invalid.");
             // This runs after all header fields are read, since it checks Revision, SessionEpoch,
             // SectionCount and TotalSize.
             ValidateHeaderContract();
             // The count is capped at 256, so the directory spans at most 8192 bytes.
-            int directoryLength = checked(count * 32);
+            int directoryLength = checked(count * LsrbProtocol.DirectoryEntrySize);
             RequireRange(directoryOffset, directoryLength, "LSRB directory");
 
             sections = new Dictionary<ushort, LsrbSection>();
@@ -146,7 +146,7 @@ namespace LiveSoundRack.StateProtocol
             ushort lastId = 0;
             for (int index = 0; index < count; index++)
             {
-                int entry = directoryOffset + index * 32;
+                int entry = directoryOffset + index * LsrbProtocol.DirectoryEntrySize;
                 ushort id = ReadUInt16Raw(entry);
                 ushort version = ReadUInt16Raw(entry + 2);
                 ushort stride = ReadUInt16Raw(entry + 4);
@@ -180,7 +180,7 @@ namespace LiveSoundRack.StateProtocol
                 }
                 else
                 {
-                    if (recordCount > 1048576)
+                    if (recordCount > LsrbProtocol.MaximumFixedRecordCount)
                         throw new LsrbFormatException("LSRB fixed-record count exceeds the structural limit.");
                     // The product is taken as long because a stride of 65535 times 1048576 records
                     // overflows Int32. The section length must equal stride times count exactly.
@@ -220,8 +220,8 @@ namespace LiveSoundRack.StateProtocol
 
             LsrbSection sidecarIndex;
             LsrbSection sidecarData;
-            sections.TryGetValue(1, out sidecarIndex);
-            sections.TryGetValue(2, out sidecarData);
+            sections.TryGetValue(LsrbProtocol.StringIndex, out sidecarIndex);
+            sections.TryGetValue(LsrbProtocol.StringData, out sidecarData);
             stringIndex = sidecarIndex;
             stringData = sidecarData;
             // Sections 1 and 2 form the string table and must appear together or not at all.
@@ -231,9 +231,9 @@ namespace LiveSoundRack.StateProtocol
             {
                 // The index holds one 8-byte entry (offset, length) per string and needs at least
                 // entry zero. The data section is raw bytes, so its count equals its length.
-                if (stringIndex.RecordStride != 8 ||
+                if (stringIndex.RecordStride != LsrbStride.StringIndex ||
                     stringIndex.RecordCount < 1 ||
-                    stringIndex.RecordCount > 1048576 ||
+                    stringIndex.RecordCount > LsrbProtocol.MaximumStringCount ||
                     stringData.RecordStride != 0 ||
                     stringData.RecordCount != stringData.Length)
                     throw new LsrbFormatException("LSRB string table section shape is invalid.");
@@ -246,7 +246,7 @@ namespace LiveSoundRack.StateProtocol
                     throw new LsrbFormatException("LSRB string ID zero is invalid.");
                 for (int index = 0; index < stringIndex.RecordCount; index++)
                 {
-                    int entry = stringIndex.Offset + index * 8;
+                    int entry = stringIndex.Offset + index * LsrbStride.StringIndex;
                     int stringOffset = CheckedInt(ReadUInt32Raw(entry), "LSRB string offset");
                     int stringLength = CheckedInt(ReadUInt32Raw(entry + 4), "LSRB string length");
                     // The sum is taken as long so that two values near Int32.MaxValue cannot wrap.
@@ -274,16 +274,16 @@ namespace LiveSoundRack.StateProtocol
 
             if (MessageKind == LsrbMessageKind.Subscribe || MessageKind == LsrbMessageKind.Hello)
             {
-                LsrbSection control = RequireSection(3, 56);
+                LsrbSection control = RequireSection(LsrbProtocol.SubscriptionState, LsrbStride.SubscriptionState);
                 // Subscribe and Hello carry exactly one 56-byte control record in section 3 and no
                 // other sections.
-                if (sections.Count != 1 || control.RecordCount != 1 || control.Length != 56)
+                if (sections.Count != 1 || control.RecordCount != 1 || control.Length != LsrbStride.SubscriptionState)
                     throw new LsrbFormatException("LSRB subscription control payload shape is invalid.");
                 uint controlFlags = ReadUInt32(control.Offset);
                 uint controlOptions = ReadUInt32(control.Offset + 4);
                 // Only the low 5 flag bits and the low option bit are defined, and the last 8
                 // bytes of the record are reserved and must be zero.
-                if ((controlFlags & ~31u) != 0 ||
+                if ((controlFlags & ~LsrbProtocol.AllStateDomainMask) != 0 ||
                     (controlOptions & ~1u) != 0 ||
                     ReadUInt64(control.Offset + 48) != 0)
                     throw new LsrbFormatException("LSRB subscription control payload contains unknown bits or reserved data.");
@@ -357,7 +357,7 @@ namespace LiveSoundRack.StateProtocol
                 throw new LsrbFormatException("LSRB message is not a Delta.");
             // The constructor has already validated the operations against their contracts, so
             // these reads stay within range.
-            LsrbSection section = RequireSection(24578, 32);
+            LsrbSection section = RequireSection(LsrbProtocol.OperationRecord, LsrbStride.OperationRecord);
             List<LsrbDeltaOperation> operations = new List<LsrbDeltaOperation>(section.RecordCount);
             for (int index = 0; index < section.RecordCount; index++)
             {
@@ -389,9 +389,9 @@ namespace LiveSoundRack.StateProtocol
                             ReadUInt32(payloadOffset + DeltaTargetStringOffset(payloadSection)));
                         // Item keys are scoped by their playlist. The record's first uint32 is the
                         // playlist index, and the playlist key is read at offset 8 of that record.
-                        if (payloadSection == 5125)
+                        if (payloadSection == LsrbProtocol.ItemRecord)
                         {
-                            LsrbSection playlists = RequireSection(5124, 40);
+                            LsrbSection playlists = RequireSection(LsrbProtocol.PlaylistRecord, LsrbStride.PlaylistRecord);
                             int playlistIndex = CheckedInt(ReadUInt32(payloadOffset), "LSRB Delta item playlist index");
                             int playlistOffset = RecordOffset(playlists, playlistIndex);
                             string playlistKey = ReadString(ReadUInt32(playlistOffset + 8));
@@ -433,12 +433,12 @@ namespace LiveSoundRack.StateProtocol
         {
             switch (sectionId)
             {
-                case 4866: return 4;
-                case 4867: return 4;
-                case 4868: return 44;
-                case 5124: return 8;
-                case 5125: return 32;
-                case 5126: return 4;
+                case LsrbProtocol.PluginCatalogRecord: return 4;
+                case LsrbProtocol.SearchFolderRecord: return 4;
+                case LsrbProtocol.IsolationHostRecord: return 44;
+                case LsrbProtocol.PlaylistRecord: return 8;
+                case LsrbProtocol.ItemRecord: return 32;
+                case LsrbProtocol.WaveformRecord: return 4;
                 default: throw new LsrbFormatException("LSRB Delta string target section is invalid.");
             }
         }
@@ -458,7 +458,7 @@ namespace LiveSoundRack.StateProtocol
             // string.
             string value = decodedStrings[intId];
             if (value != null) return value;
-            int entry = stringIndex.Offset + intId * 8;
+            int entry = stringIndex.Offset + intId * LsrbStride.StringIndex;
             int offset = CheckedInt(ReadUInt32Raw(entry), "LSRB string offset");
             int length = CheckedInt(ReadUInt32Raw(entry + 4), "LSRB string length");
             try
@@ -520,46 +520,46 @@ namespace LiveSoundRack.StateProtocol
         {
             switch ((LsrbDeltaOperationType)type)
             {
-                case LsrbDeltaOperationType.RackMetaReplace: return Contract(LsrbDomainId.Rack, 4353, false, true, false);
-                case LsrbDeltaOperationType.RackUpsert: return Contract(LsrbDomainId.Rack, 4354, false, false, false);
-                case LsrbDeltaOperationType.RackRemove: return Contract(LsrbDomainId.Rack, 4354, true, false, false);
-                case LsrbDeltaOperationType.SlotLayoutUpsert: return Contract(LsrbDomainId.Rack, 4355, false, false, false);
-                case LsrbDeltaOperationType.SlotLayoutRemove: return Contract(LsrbDomainId.Rack, 4355, true, false, false);
-                case LsrbDeltaOperationType.SlotUpsert: return Contract(LsrbDomainId.Rack, 4356, false, false, false);
-                case LsrbDeltaOperationType.SlotRemove: return Contract(LsrbDomainId.Rack, 4356, true, false, false);
-                case LsrbDeltaOperationType.ParameterOverrideUpsert: return Contract(LsrbDomainId.Rack, 4357, false, false, false);
-                case LsrbDeltaOperationType.ParameterOverrideRemove: return Contract(LsrbDomainId.Rack, 4357, true, false, false);
-                case LsrbDeltaOperationType.RoutingMetaReplace: return Contract(LsrbDomainId.Routing, 4609, false, true, false);
-                case LsrbDeltaOperationType.InputRouteUpsert: return Contract(LsrbDomainId.Routing, 4610, false, false, false);
-                case LsrbDeltaOperationType.InputRouteRemove: return Contract(LsrbDomainId.Routing, 4610, true, false, false);
-                case LsrbDeltaOperationType.OutputRouteUpsert: return Contract(LsrbDomainId.Routing, 4611, false, false, false);
-                case LsrbDeltaOperationType.OutputRouteRemove: return Contract(LsrbDomainId.Routing, 4611, true, false, false);
-                case LsrbDeltaOperationType.PluginMetaReplace: return Contract(LsrbDomainId.Plugin, 4865, false, true, false);
-                case LsrbDeltaOperationType.PluginCatalogUpsert: return Contract(LsrbDomainId.Plugin, 4866, false, false, true);
-                case LsrbDeltaOperationType.PluginCatalogRemove: return Contract(LsrbDomainId.Plugin, 4866, false, false, true);
-                case LsrbDeltaOperationType.SearchFolderUpsert: return Contract(LsrbDomainId.Plugin, 4867, false, false, true);
-                case LsrbDeltaOperationType.SearchFolderRemove: return Contract(LsrbDomainId.Plugin, 4867, false, false, true);
-                case LsrbDeltaOperationType.IsolationHostUpsert: return Contract(LsrbDomainId.Plugin, 4868, false, false, true);
-                case LsrbDeltaOperationType.IsolationHostRemove: return Contract(LsrbDomainId.Plugin, 4868, false, false, true);
-                case LsrbDeltaOperationType.PlaybackMetaReplace: return Contract(LsrbDomainId.Playback, 5121, false, true, false);
-                case LsrbDeltaOperationType.RingLaneUpsert: return Contract(LsrbDomainId.Playback, 5122, false, false, false);
-                case LsrbDeltaOperationType.VirtualInputUpsert: return Contract(LsrbDomainId.Playback, 5123, false, false, false);
-                case LsrbDeltaOperationType.VirtualInputRemove: return Contract(LsrbDomainId.Playback, 5123, true, false, false);
-                case LsrbDeltaOperationType.PlaylistUpsert: return Contract(LsrbDomainId.Playback, 5124, false, false, true);
-                case LsrbDeltaOperationType.PlaylistRemove: return Contract(LsrbDomainId.Playback, 5124, false, false, true);
-                case LsrbDeltaOperationType.ItemUpsert: return Contract(LsrbDomainId.Playback, 5125, false, false, true);
-                case LsrbDeltaOperationType.ItemRemove: return Contract(LsrbDomainId.Playback, 5125, false, false, true);
-                case LsrbDeltaOperationType.WaveformUpsert: return Contract(LsrbDomainId.Playback, 5126, false, false, true);
-                case LsrbDeltaOperationType.WaveformRemove: return Contract(LsrbDomainId.Playback, 5126, false, false, true);
-                case LsrbDeltaOperationType.CoreIdentityReplace: return Contract(LsrbDomainId.Core, 5377, false, true, false);
-                case LsrbDeltaOperationType.StartupLicenseReplace: return Contract(LsrbDomainId.Core, 5378, false, true, false);
-                case LsrbDeltaOperationType.AudioStatusReplace: return Contract(LsrbDomainId.Core, 5379, false, true, false);
-                case LsrbDeltaOperationType.AsioStateReplace: return Contract(LsrbDomainId.Core, 5380, false, true, false);
-                case LsrbDeltaOperationType.RecordStateReplace: return Contract(LsrbDomainId.Core, 5385, false, true, false);
-                case LsrbDeltaOperationType.RuntimeReplace: return Contract(LsrbDomainId.Core, 5387, false, true, false);
-                case LsrbDeltaOperationType.SettingsReplace: return Contract(LsrbDomainId.Core, 5390, false, true, false);
-                case LsrbDeltaOperationType.ConsoleTransitionReplace: return Contract(LsrbDomainId.Core, 5391, false, true, false);
-                case LsrbDeltaOperationType.RecentConsoleReplace: return Contract(LsrbDomainId.Core, 5392, false, true, false);
+                case LsrbDeltaOperationType.RackMetaReplace: return Contract(LsrbDomainId.Rack, LsrbProtocol.RackMeta, false, true, false);
+                case LsrbDeltaOperationType.RackUpsert: return Contract(LsrbDomainId.Rack, LsrbProtocol.RackRecord, false, false, false);
+                case LsrbDeltaOperationType.RackRemove: return Contract(LsrbDomainId.Rack, LsrbProtocol.RackRecord, true, false, false);
+                case LsrbDeltaOperationType.SlotLayoutUpsert: return Contract(LsrbDomainId.Rack, LsrbProtocol.SlotLayoutRecord, false, false, false);
+                case LsrbDeltaOperationType.SlotLayoutRemove: return Contract(LsrbDomainId.Rack, LsrbProtocol.SlotLayoutRecord, true, false, false);
+                case LsrbDeltaOperationType.SlotUpsert: return Contract(LsrbDomainId.Rack, LsrbProtocol.SlotRecord, false, false, false);
+                case LsrbDeltaOperationType.SlotRemove: return Contract(LsrbDomainId.Rack, LsrbProtocol.SlotRecord, true, false, false);
+                case LsrbDeltaOperationType.ParameterOverrideUpsert: return Contract(LsrbDomainId.Rack, LsrbProtocol.ParameterOverrideRecord, false, false, false);
+                case LsrbDeltaOperationType.ParameterOverrideRemove: return Contract(LsrbDomainId.Rack, LsrbProtocol.ParameterOverrideRecord, true, false, false);
+                case LsrbDeltaOperationType.RoutingMetaReplace: return Contract(LsrbDomainId.Routing, LsrbProtocol.RoutingMeta, false, true, false);
+                case LsrbDeltaOperationType.InputRouteUpsert: return Contract(LsrbDomainId.Routing, LsrbProtocol.InputRouteRecord, false, false, false);
+                case LsrbDeltaOperationType.InputRouteRemove: return Contract(LsrbDomainId.Routing, LsrbProtocol.InputRouteRecord, true, false, false);
+                case LsrbDeltaOperationType.OutputRouteUpsert: return Contract(LsrbDomainId.Routing, LsrbProtocol.OutputRouteRecord, false, false, false);
+                case LsrbDeltaOperationType.OutputRouteRemove: return Contract(LsrbDomainId.Routing, LsrbProtocol.OutputRouteRecord, true, false, false);
+                case LsrbDeltaOperationType.PluginMetaReplace: return Contract(LsrbDomainId.Plugin, LsrbProtocol.PluginMeta, false, true, false);
+                case LsrbDeltaOperationType.PluginCatalogUpsert: return Contract(LsrbDomainId.Plugin, LsrbProtocol.PluginCatalogRecord, false, false, true);
+                case LsrbDeltaOperationType.PluginCatalogRemove: return Contract(LsrbDomainId.Plugin, LsrbProtocol.PluginCatalogRecord, false, false, true);
+                case LsrbDeltaOperationType.SearchFolderUpsert: return Contract(LsrbDomainId.Plugin, LsrbProtocol.SearchFolderRecord, false, false, true);
+                case LsrbDeltaOperationType.SearchFolderRemove: return Contract(LsrbDomainId.Plugin, LsrbProtocol.SearchFolderRecord, false, false, true);
+                case LsrbDeltaOperationType.IsolationHostUpsert: return Contract(LsrbDomainId.Plugin, LsrbProtocol.IsolationHostRecord, false, false, true);
+                case LsrbDeltaOperationType.IsolationHostRemove: return Contract(LsrbDomainId.Plugin, LsrbProtocol.IsolationHostRecord, false, false, true);
+                case LsrbDeltaOperationType.PlaybackMetaReplace: return Contract(LsrbDomainId.Playback, LsrbProtocol.PlaybackMeta, false, true, false);
+                case LsrbDeltaOperationType.RingLaneUpsert: return Contract(LsrbDomainId.Playback, LsrbProtocol.RingLaneRecord, false, false, false);
+                case LsrbDeltaOperationType.VirtualInputUpsert: return Contract(LsrbDomainId.Playback, LsrbProtocol.VirtualInputRecord, false, false, false);
+                case LsrbDeltaOperationType.VirtualInputRemove: return Contract(LsrbDomainId.Playback, LsrbProtocol.VirtualInputRecord, true, false, false);
+                case LsrbDeltaOperationType.PlaylistUpsert: return Contract(LsrbDomainId.Playback, LsrbProtocol.PlaylistRecord, false, false, true);
+                case LsrbDeltaOperationType.PlaylistRemove: return Contract(LsrbDomainId.Playback, LsrbProtocol.PlaylistRecord, false, false, true);
+                case LsrbDeltaOperationType.ItemUpsert: return Contract(LsrbDomainId.Playback, LsrbProtocol.ItemRecord, false, false, true);
+                case LsrbDeltaOperationType.ItemRemove: return Contract(LsrbDomainId.Playback, LsrbProtocol.ItemRecord, false, false, true);
+                case LsrbDeltaOperationType.WaveformUpsert: return Contract(LsrbDomainId.Playback, LsrbProtocol.WaveformRecord, false, false, true);
+                case LsrbDeltaOperationType.WaveformRemove: return Contract(LsrbDomainId.Playback, LsrbProtocol.WaveformRecord, false, false, true);
+                case LsrbDeltaOperationType.CoreIdentityReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.CoreIdentityRecord, false, true, false);
+                case LsrbDeltaOperationType.StartupLicenseReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.StartupLicenseRecord, false, true, false);
+                case LsrbDeltaOperationType.AudioStatusReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.AudioStatusRecord, false, true, false);
+                case LsrbDeltaOperationType.AsioStateReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.AsioStateRecord, false, true, false);
+                case LsrbDeltaOperationType.RecordStateReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.RecordStateRecord, false, true, false);
+                case LsrbDeltaOperationType.RuntimeReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.RuntimeMetaRecord, false, true, false);
+                case LsrbDeltaOperationType.SettingsReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.SettingsRecord, false, true, false);
+                case LsrbDeltaOperationType.ConsoleTransitionReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.ConsoleTransitionRecord, false, true, false);
+                case LsrbDeltaOperationType.RecentConsoleReplace: return Contract(LsrbDomainId.Core, LsrbProtocol.RecentConsoleRecord, false, true, false);
                 default: throw new LsrbFormatException("LSRB Delta operation type is unknown.");
             }
         }
@@ -568,40 +568,40 @@ namespace LiveSoundRack.StateProtocol
         {
             switch (id)
             {
-                case 4353: return 48;
-                case 4354: return 96;
-                case 4355: return 24;
-                case 4356: return 176;
-                case 4357: return 32;
-                case 4609: return 24;
-                case 4610: return 32;
-                case 4611: return 32;
-                case 4865: return 144;
-                case 4866: return 48;
-                case 4867: return 8;
-                case 4868: return 80;
-                case 5121: return 192;
-                case 5122: return 72;
-                case 5123: return 16;
-                case 5124: return 40;
-                case 5125: return 96;
-                case 5126: return 32;
-                case 5377: return 48;
-                case 5378: return 80;
-                case 5379: return 80;
-                case 5380: return 160;
-                case 5381: return 96;
-                case 5382: return 8;
-                case 5383: return 8;
-                case 5384: return 8;
-                case 5385: return 128;
-                case 5386: return 24;
-                case 5387: return 16;
-                case 5388: return 32;
-                case 5389: return 16;
-                case 5390: return 96;
-                case 5391: return 64;
-                case 5392: return 16;
+                case LsrbProtocol.RackMeta: return LsrbStride.RackMeta;
+                case LsrbProtocol.RackRecord: return LsrbStride.RackRecord;
+                case LsrbProtocol.SlotLayoutRecord: return LsrbStride.SlotLayoutRecord;
+                case LsrbProtocol.SlotRecord: return LsrbStride.SlotRecord;
+                case LsrbProtocol.ParameterOverrideRecord: return LsrbStride.ParameterOverrideRecord;
+                case LsrbProtocol.RoutingMeta: return LsrbStride.RoutingMeta;
+                case LsrbProtocol.InputRouteRecord: return LsrbStride.InputRouteRecord;
+                case LsrbProtocol.OutputRouteRecord: return LsrbStride.OutputRouteRecord;
+                case LsrbProtocol.PluginMeta: return LsrbStride.PluginMeta;
+                case LsrbProtocol.PluginCatalogRecord: return LsrbStride.PluginCatalogRecord;
+                case LsrbProtocol.SearchFolderRecord: return LsrbStride.SearchFolderRecord;
+                case LsrbProtocol.IsolationHostRecord: return LsrbStride.IsolationHostRecord;
+                case LsrbProtocol.PlaybackMeta: return LsrbStride.PlaybackMeta;
+                case LsrbProtocol.RingLaneRecord: return LsrbStride.RingLaneRecord;
+                case LsrbProtocol.VirtualInputRecord: return LsrbStride.VirtualInputRecord;
+                case LsrbProtocol.PlaylistRecord: return LsrbStride.PlaylistRecord;
+                case LsrbProtocol.ItemRecord: return LsrbStride.ItemRecord;
+                case LsrbProtocol.WaveformRecord: return LsrbStride.WaveformRecord;
+                case LsrbProtocol.CoreIdentityRecord: return LsrbStride.CoreIdentityRecord;
+                case LsrbProtocol.StartupLicenseRecord: return LsrbStride.StartupLicenseRecord;
+                case LsrbProtocol.AudioStatusRecord: return LsrbStride.AudioStatusRecord;
+                case LsrbProtocol.AsioStateRecord: return LsrbStride.AsioStateRecord;
+                case LsrbProtocol.AsioDeviceRecord: return LsrbStride.AsioDeviceRecord;
+                case LsrbProtocol.AsioChannelNameRef: return LsrbStride.AsioChannelNameRef;
+                case LsrbProtocol.AsioSampleRate: return LsrbStride.AsioSampleRate;
+                case LsrbProtocol.AsioBufferSize: return LsrbStride.AsioBufferSize;
+                case LsrbProtocol.RecordStateRecord: return LsrbStride.RecordStateRecord;
+                case LsrbProtocol.RecordChannelRecord: return LsrbStride.RecordChannelRecord;
+                case LsrbProtocol.RuntimeMetaRecord: return LsrbStride.RuntimeMetaRecord;
+                case LsrbProtocol.CpuCategoryRecord: return LsrbStride.CpuCategoryRecord;
+                case LsrbProtocol.PriorityCategoryRecord: return LsrbStride.PriorityCategoryRecord;
+                case LsrbProtocol.SettingsRecord: return LsrbStride.SettingsRecord;
+                case LsrbProtocol.ConsoleTransitionRecord: return LsrbStride.ConsoleTransitionRecord;
+                case LsrbProtocol.RecentConsoleRecord: return LsrbStride.RecentConsoleRecord;
                 default: return 0;
             }
         }
@@ -612,31 +612,31 @@ namespace LiveSoundRack.StateProtocol
         private bool IsDeltaPayloadSectionAllowed(ushort id)
         {
             if (DomainId == LsrbDomainId.Rack)
-                return id >= 4353 && id <= 4357;
+                return id >= LsrbProtocol.RackMeta && id <= LsrbProtocol.ParameterOverrideRecord;
             if (DomainId == LsrbDomainId.Routing)
-                return id >= 4609 && id <= 4611;
+                return id >= LsrbProtocol.RoutingMeta && id <= LsrbProtocol.OutputRouteRecord;
             if (DomainId == LsrbDomainId.Plugin)
-                return id >= 4865 && id <= 4868;
+                return id >= LsrbProtocol.PluginMeta && id <= LsrbProtocol.IsolationHostRecord;
             if (DomainId == LsrbDomainId.Playback)
-                return id >= 5121 && id <= 5126;
+                return id >= LsrbProtocol.PlaybackMeta && id <= LsrbProtocol.WaveformRecord;
             return DomainId == LsrbDomainId.Core &&
-                   id >= 5377 && id <= 5392;
+                   id >= LsrbProtocol.CoreIdentityRecord && id <= LsrbProtocol.RecentConsoleRecord;
         }
 
         private void ValidateDelta()
         {
             // Deltas have a tighter 16 MiB limit than the general 64 MiB message limit.
-            if (buffer.Length > 16777216)
+            if (buffer.Length > LsrbProtocol.MaximumDeltaBytes)
                 throw new LsrbFormatException("LSRB Delta exceeds the configured maximum.");
-            LsrbSection meta = RequireSection(24577, 32);
-            LsrbSection operations = RequireSection(24578, 32);
+            LsrbSection meta = RequireSection(LsrbProtocol.DeltaMeta, LsrbStride.DeltaMeta);
+            LsrbSection operations = RequireSection(LsrbProtocol.OperationRecord, LsrbStride.OperationRecord);
             if (meta.RecordCount != 1 || operations.RecordCount == 0)
                 throw new LsrbFormatException("LSRB Delta control sections are malformed.");
             int meta0 = RecordOffset(meta, 0);
             // DeltaMeta's first two ushorts must both be 1, only the low 3 flag bits may be set,
             // and its count must match the number of operations. The 8 bytes at +24 are reserved.
-            if (ReadUInt16(meta0) != 1 || ReadUInt16(meta0 + 2) != 1 ||
-                (ReadUInt32(meta0 + 4) & ~7u) != 0 ||
+            if (ReadUInt16(meta0) != LsrbProtocol.DeltaFormatVersion || ReadUInt16(meta0 + 2) != LsrbProtocol.DeltaOperationRecordVersion ||
+                (ReadUInt32(meta0 + 4) & ~LsrbProtocol.KnownDeltaFlags) != 0 ||
                 unchecked((int)ReadUInt32(meta0 + 8)) != operations.RecordCount ||
                 ReadUInt64(meta0 + 24) != 0)
                 throw new LsrbFormatException("LSRB DeltaMeta is malformed.");
@@ -645,10 +645,10 @@ namespace LiveSoundRack.StateProtocol
                 ushort id = entry.Key;
                 // The string table and the two Delta control sections are always allowed. Every
                 // other section must be a payload section of this domain with its expected stride.
-                if (id == 1 ||
-                    id == 2 ||
-                    id == 24577 ||
-                    id == 24578)
+                if (id == LsrbProtocol.StringIndex ||
+                    id == LsrbProtocol.StringData ||
+                    id == LsrbProtocol.DeltaMeta ||
+                    id == LsrbProtocol.OperationRecord)
                     continue;
                 // A value of zero means the ID has no known payload stride.
                 ushort expected = ExpectedDeltaPayloadStride(id);
@@ -665,8 +665,8 @@ namespace LiveSoundRack.StateProtocol
                 uint payloadIndex = ReadUInt32(offset + 20);
                 bool hasTarget = (operationFlags & 4) != 0;
                 // Only the low 6 flag bits are defined, and bits 0 and 1 must not both be set.
-                if (contract.Domain != DomainId || ReadUInt16(offset + 2) != 1 ||
-                    (operationFlags & ~63u) != 0 || (operationFlags & 3) == 3)
+                if (contract.Domain != DomainId || ReadUInt16(offset + 2) != LsrbProtocol.DeltaOperationRecordVersion ||
+                    (operationFlags & ~LsrbProtocol.KnownDeltaOperationFlags) != 0 || (operationFlags & 3) == 3)
                     throw new LsrbFormatException("LSRB Delta operation version, domain, or flags are invalid.");
                 // There are three kinds of target. String-keyed operations have Target 0 and flag
                 // 4 set. Singleton replaces have Target 0 and flag 4 clear. Keyed operations have
@@ -703,7 +703,7 @@ namespace LiveSoundRack.StateProtocol
                 if (!LsrbProtocol.IsStateDomain(DomainId))
                     throw new LsrbFormatException("LSRB state message domain is invalid.");
             }
-            else if (!LsrbProtocol.IsControlMessageKind(MessageKind) || (byte)DomainId != 0)
+            else if (!LsrbProtocol.IsControlMessageKind(MessageKind) || DomainId != LsrbDomainId.Control)
             {
                 throw new LsrbFormatException("LSRB control message domain is invalid.");
             }
@@ -735,7 +735,7 @@ namespace LiveSoundRack.StateProtocol
                 case LsrbMessageKind.SnapshotRequired:
                     // SnapshotRequired is header-only, so TotalSize must be exactly 64 bytes.
                     if (BaseRevision != 0 || SessionEpoch == 0 || TransactionId != 0 ||
-                        SectionCount != 0 || TotalSize != 64)
+                        SectionCount != 0 || TotalSize != LsrbProtocol.HeaderSize)
                         throw new LsrbFormatException("LSRB SnapshotRequired header invariant is invalid.");
                     break;
             }

@@ -24,12 +24,12 @@ namespace LiveSoundRack.Tray.Services
             // Every section the core domain needs is required up front, so a checkpoint missing
             // any of them fails as a whole instead of yielding a partly filled state. Each call
             // passes a section id with a record size, and only record 0 is read.
-            var coreOffset = reader.RecordOffset(reader.RequireSection(5377, 48), 0);
-            var licenseOffset = reader.RecordOffset(reader.RequireSection(5378, 80), 0);
-            var audioOffset = reader.RecordOffset(reader.RequireSection(5379, 80), 0);
-            var asioOffset = reader.RecordOffset(reader.RequireSection(5380, 160), 0);
-            var recordOffset = reader.RecordOffset(reader.RequireSection(5385, 128), 0);
-            var playbackOffset = reader.RecordOffset(reader.RequireSection(5390, 96), 0);
+            var coreOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.CoreIdentityRecord, LsrbStride.CoreIdentityRecord), 0);
+            var licenseOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.StartupLicenseRecord, LsrbStride.StartupLicenseRecord), 0);
+            var audioOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.AudioStatusRecord, LsrbStride.AudioStatusRecord), 0);
+            var asioOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.AsioStateRecord, LsrbStride.AsioStateRecord), 0);
+            var recordOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.RecordStateRecord, LsrbStride.RecordStateRecord), 0);
+            var settingsOffset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.SettingsRecord, LsrbStride.SettingsRecord), 0);
             var core = new TrayCoreStateDto
             {
                 ProcessId = checked((int)reader.ReadUInt32(coreOffset)),
@@ -39,10 +39,9 @@ namespace LiveSoundRack.Tray.Services
                 Record = TrayDeltaProjection.ReadRecord(reader, recordOffset),
                 Settings = TrayDeltaProjection.ReadAsio(reader, asioOffset)
             };
-            // The playback record is read and then discarded. This still makes a short or
-            // truncated playback record fail the decode, even though playback state comes from its
-            // own domain.
-            reader.ReadUInt64(playbackOffset);
+            // The settings record is read and then discarded. This still makes a short or
+            // truncated settings record fail the decode.
+            reader.ReadUInt64(settingsOffset);
             return Envelope(reader, core);
         }
 
@@ -50,7 +49,7 @@ namespace LiveSoundRack.Tray.Services
         {
             var reader = new LsrbReader(bytes, LsrbMessageKind.Snapshot, LsrbDomainId.Playback);
             RequirePublished(reader);
-            var offset = reader.RecordOffset(reader.RequireSection(5121, 192), 0);
+            var offset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.PlaybackMeta, LsrbStride.PlaybackMeta), 0);
             return Envelope(reader, TrayDeltaProjection.ReadPlayback(reader, offset));
         }
 
@@ -58,7 +57,7 @@ namespace LiveSoundRack.Tray.Services
         {
             var reader = new LsrbReader(bytes, LsrbMessageKind.Snapshot, LsrbDomainId.Plugin);
             RequirePublished(reader);
-            var offset = reader.RecordOffset(reader.RequireSection(4865, 144), 0);
+            var offset = reader.RecordOffset(reader.RequireSection(LsrbProtocol.PluginMeta, LsrbStride.PluginMeta), 0);
             return Envelope(reader, TrayDeltaProjection.ReadPlugin(reader, offset));
         }
 

@@ -55,7 +55,7 @@ namespace LiveSoundRack.Tray.Services
                                 { "displayName", "LiveSoundRack on " + Environment.MachineName },
                                 { "host", target.Host },
                                 { "apiPort", 21011 },
-                                { "supervisorPort", DiscoveryPort },
+                                { "supervisorPort", SupervisorHttpServer.Port },
                                 { "version", typeof(SupervisorDiscoveryAdvertiser).Assembly.GetName().Version.ToString() },
                                 { "instanceId", instanceId }
                             });

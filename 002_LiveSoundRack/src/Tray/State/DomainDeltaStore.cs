@@ -425,45 +425,45 @@ namespace LiveSoundRack.Tray.State
             int count = 0;
             if (expectedDomain == StateDomain.Rack)
             {
-                count += CountSection(reader, 4353, 48);
-                count += CountSection(reader, 4354, 96);
-                count += CountSection(reader, 4355, 24);
-                count += CountSection(reader, 4356, 176);
-                count += CountSection(reader, 4357, 32);
+                count += CountSection(reader, LsrbProtocol.RackMeta, LsrbStride.RackMeta);
+                count += CountSection(reader, LsrbProtocol.RackRecord, LsrbStride.RackRecord);
+                count += CountSection(reader, LsrbProtocol.SlotLayoutRecord, LsrbStride.SlotLayoutRecord);
+                count += CountSection(reader, LsrbProtocol.SlotRecord, LsrbStride.SlotRecord);
+                count += CountSection(reader, LsrbProtocol.ParameterOverrideRecord, LsrbStride.ParameterOverrideRecord);
             }
             else if (expectedDomain == StateDomain.Routing)
             {
-                count += CountSection(reader, 4609, 24);
-                count += CountSection(reader, 4610, 32);
-                count += CountSection(reader, 4611, 32);
+                count += CountSection(reader, LsrbProtocol.RoutingMeta, LsrbStride.RoutingMeta);
+                count += CountSection(reader, LsrbProtocol.InputRouteRecord, LsrbStride.InputRouteRecord);
+                count += CountSection(reader, LsrbProtocol.OutputRouteRecord, LsrbStride.OutputRouteRecord);
             }
             else if (expectedDomain == StateDomain.Plugin)
             {
-                count += CountSection(reader, 4865, 144);
-                count += CountSection(reader, 4866, 48);
-                count += CountSection(reader, 4867, 8);
-                count += CountSection(reader, 4868, 80);
+                count += CountSection(reader, LsrbProtocol.PluginMeta, LsrbStride.PluginMeta);
+                count += CountSection(reader, LsrbProtocol.PluginCatalogRecord, LsrbStride.PluginCatalogRecord);
+                count += CountSection(reader, LsrbProtocol.SearchFolderRecord, LsrbStride.SearchFolderRecord);
+                count += CountSection(reader, LsrbProtocol.IsolationHostRecord, LsrbStride.IsolationHostRecord);
             }
             else if (expectedDomain == StateDomain.Playback)
             {
-                count += CountSection(reader, 5121, 192);
-                count += CountSection(reader, 5122, 72);
-                count += CountSection(reader, 5123, 16);
-                count += CountSection(reader, 5124, 40);
-                count += CountSection(reader, 5125, 96);
-                count += CountSection(reader, 5126, 32);
+                count += CountSection(reader, LsrbProtocol.PlaybackMeta, LsrbStride.PlaybackMeta);
+                count += CountSection(reader, LsrbProtocol.RingLaneRecord, LsrbStride.RingLaneRecord);
+                count += CountSection(reader, LsrbProtocol.VirtualInputRecord, LsrbStride.VirtualInputRecord);
+                count += CountSection(reader, LsrbProtocol.PlaylistRecord, LsrbStride.PlaylistRecord);
+                count += CountSection(reader, LsrbProtocol.ItemRecord, LsrbStride.ItemRecord);
+                count += CountSection(reader, LsrbProtocol.WaveformRecord, LsrbStride.WaveformRecord);
             }
             else if (expectedDomain == StateDomain.Core)
             {
-                count += CountSection(reader, 5377, 48);
-                count += CountSection(reader, 5378, 80);
-                count += CountSection(reader, 5379, 80);
-                count += CountSection(reader, 5380, 160);
-                count += CountSection(reader, 5385, 128);
-                count += CountSection(reader, 5387, 16);
-                count += CountSection(reader, 5390, 96);
-                count += CountSection(reader, 5391, 64);
-                count += CountSection(reader, 5392, 16);
+                count += CountSection(reader, LsrbProtocol.CoreIdentityRecord, LsrbStride.CoreIdentityRecord);
+                count += CountSection(reader, LsrbProtocol.StartupLicenseRecord, LsrbStride.StartupLicenseRecord);
+                count += CountSection(reader, LsrbProtocol.AudioStatusRecord, LsrbStride.AudioStatusRecord);
+                count += CountSection(reader, LsrbProtocol.AsioStateRecord, LsrbStride.AsioStateRecord);
+                count += CountSection(reader, LsrbProtocol.RecordStateRecord, LsrbStride.RecordStateRecord);
+                count += CountSection(reader, LsrbProtocol.RuntimeMetaRecord, LsrbStride.RuntimeMetaRecord);
+                count += CountSection(reader, LsrbProtocol.SettingsRecord, LsrbStride.SettingsRecord);
+                count += CountSection(reader, LsrbProtocol.ConsoleTransitionRecord, LsrbStride.ConsoleTransitionRecord);
+                count += CountSection(reader, LsrbProtocol.RecentConsoleRecord, LsrbStride.RecentConsoleRecord);
             }
             else
             {
@@ -506,46 +506,46 @@ namespace LiveSoundRack.Tray.State
         {
             switch (type)
             {
-                case LsrbDeltaOperationType.RackMetaReplace: return 4353;
+                case LsrbDeltaOperationType.RackMetaReplace: return LsrbProtocol.RackMeta;
                 case LsrbDeltaOperationType.RackUpsert:
-                case LsrbDeltaOperationType.RackRemove: return 4354;
+                case LsrbDeltaOperationType.RackRemove: return LsrbProtocol.RackRecord;
                 case LsrbDeltaOperationType.SlotLayoutUpsert:
-                case LsrbDeltaOperationType.SlotLayoutRemove: return 4355;
+                case LsrbDeltaOperationType.SlotLayoutRemove: return LsrbProtocol.SlotLayoutRecord;
                 case LsrbDeltaOperationType.SlotUpsert:
-                case LsrbDeltaOperationType.SlotRemove: return 4356;
+                case LsrbDeltaOperationType.SlotRemove: return LsrbProtocol.SlotRecord;
                 case LsrbDeltaOperationType.ParameterOverrideUpsert:
-                case LsrbDeltaOperationType.ParameterOverrideRemove: return 4357;
-                case LsrbDeltaOperationType.RoutingMetaReplace: return 4609;
+                case LsrbDeltaOperationType.ParameterOverrideRemove: return LsrbProtocol.ParameterOverrideRecord;
+                case LsrbDeltaOperationType.RoutingMetaReplace: return LsrbProtocol.RoutingMeta;
                 case LsrbDeltaOperationType.InputRouteUpsert:
-                case LsrbDeltaOperationType.InputRouteRemove: return 4610;
+                case LsrbDeltaOperationType.InputRouteRemove: return LsrbProtocol.InputRouteRecord;
                 case LsrbDeltaOperationType.OutputRouteUpsert:
-                case LsrbDeltaOperationType.OutputRouteRemove: return 4611;
-                case LsrbDeltaOperationType.PluginMetaReplace: return 4865;
+                case LsrbDeltaOperationType.OutputRouteRemove: return LsrbProtocol.OutputRouteRecord;
+                case LsrbDeltaOperationType.PluginMetaReplace: return LsrbProtocol.PluginMeta;
                 case LsrbDeltaOperationType.PluginCatalogUpsert:
-                case LsrbDeltaOperationType.PluginCatalogRemove: return 4866;
+                case LsrbDeltaOperationType.PluginCatalogRemove: return LsrbProtocol.PluginCatalogRecord;
                 case LsrbDeltaOperationType.SearchFolderUpsert:
-                case LsrbDeltaOperationType.SearchFolderRemove: return 4867;
+                case LsrbDeltaOperationType.SearchFolderRemove: return LsrbProtocol.SearchFolderRecord;
                 case LsrbDeltaOperationType.IsolationHostUpsert:
-                case LsrbDeltaOperationType.IsolationHostRemove: return 4868;
-                case LsrbDeltaOperationType.PlaybackMetaReplace: return 5121;
-                case LsrbDeltaOperationType.RingLaneUpsert: return 5122;
+                case LsrbDeltaOperationType.IsolationHostRemove: return LsrbProtocol.IsolationHostRecord;
+                case LsrbDeltaOperationType.PlaybackMetaReplace: return LsrbProtocol.PlaybackMeta;
+                case LsrbDeltaOperationType.RingLaneUpsert: return LsrbProtocol.RingLaneRecord;
                 case LsrbDeltaOperationType.VirtualInputUpsert:
-                case LsrbDeltaOperationType.VirtualInputRemove: return 5123;
+                case LsrbDeltaOperationType.VirtualInputRemove: return LsrbProtocol.VirtualInputRecord;
                 case LsrbDeltaOperationType.PlaylistUpsert:
-                case LsrbDeltaOperationType.PlaylistRemove: return 5124;
+                case LsrbDeltaOperationType.PlaylistRemove: return LsrbProtocol.PlaylistRecord;
                 case LsrbDeltaOperationType.ItemUpsert:
-                case LsrbDeltaOperationType.ItemRemove: return 5125;
+                case LsrbDeltaOperationType.ItemRemove: return LsrbProtocol.ItemRecord;
                 case LsrbDeltaOperationType.WaveformUpsert:
-                case LsrbDeltaOperationType.WaveformRemove: return 5126;
-                case LsrbDeltaOperationType.CoreIdentityReplace: return 5377;
-                case LsrbDeltaOperationType.StartupLicenseReplace: return 5378;
-                case LsrbDeltaOperationType.AudioStatusReplace: return 5379;
-                case LsrbDeltaOperationType.AsioStateReplace: return 5380;
-                case LsrbDeltaOperationType.RecordStateReplace: return 5385;
-                case LsrbDeltaOperationType.RuntimeReplace: return 5387;
-                case LsrbDeltaOperationType.SettingsReplace: return 5390;
-                case LsrbDeltaOperationType.ConsoleTransitionReplace: return 5391;
-                case LsrbDeltaOperationType.RecentConsoleReplace: return 5392;
+                case LsrbDeltaOperationType.WaveformRemove: return LsrbProtocol.WaveformRecord;
+                case LsrbDeltaOperationType.CoreIdentityReplace: return LsrbProtocol.CoreIdentityRecord;
+                case LsrbDeltaOperationType.StartupLicenseReplace: return LsrbProtocol.StartupLicenseRecord;
+                case LsrbDeltaOperationType.AudioStatusReplace: return LsrbProtocol.AudioStatusRecord;
+                case LsrbDeltaOperationType.AsioStateReplace: return LsrbProtocol.AsioStateRecord;
+                case LsrbDeltaOperationType.RecordStateReplace: return LsrbProtocol.RecordStateRecord;
+                case LsrbDeltaOperationType.RuntimeReplace: return LsrbProtocol.RuntimeMetaRecord;
+                case LsrbDeltaOperationType.SettingsReplace: return LsrbProtocol.SettingsRecord;
+                case LsrbDeltaOperationType.ConsoleTransitionReplace: return LsrbProtocol.ConsoleTransitionRecord;
+                case LsrbDeltaOperationType.RecentConsoleReplace: return LsrbProtocol.RecentConsoleRecord;
                 // Operation types without a section mapping make the whole batch invalid through
                 // the key builder.
                 default: throw new LsrbFormatException("LSRB Delta operation has no stable section family.");
@@ -575,16 +575,16 @@ namespace LiveSoundRack.Tray.State
                 var state = new StableState();
                 if (domain == StateDomain.Rack)
                 {
-                    LsrbSection rack = reader.OptionalSection(4354, 96);
-                    LsrbSection layout = reader.OptionalSection(4355, 24);
-                    LsrbSection slot = reader.OptionalSection(4356, 176);
-                    LsrbSection parameter = reader.OptionalSection(4357, 32);
+                    LsrbSection rack = reader.OptionalSection(LsrbProtocol.RackRecord, LsrbStride.RackRecord);
+                    LsrbSection layout = reader.OptionalSection(LsrbProtocol.SlotLayoutRecord, LsrbStride.SlotLayoutRecord);
+                    LsrbSection slot = reader.OptionalSection(LsrbProtocol.SlotRecord, LsrbStride.SlotRecord);
+                    LsrbSection parameter = reader.OptionalSection(LsrbProtocol.ParameterOverrideRecord, LsrbStride.ParameterOverrideRecord);
                     AddRackCheckpoint(state, reader, rack, layout, slot, parameter);
                 }
                 else if (domain == StateDomain.Playback)
                 {
-                    LsrbSection playlist = reader.OptionalSection(5124, 40);
-                    LsrbSection item = reader.OptionalSection(5125, 96);
+                    LsrbSection playlist = reader.OptionalSection(LsrbProtocol.PlaylistRecord, LsrbStride.PlaylistRecord);
+                    LsrbSection item = reader.OptionalSection(LsrbProtocol.ItemRecord, LsrbStride.ItemRecord);
                     AddPlaybackCheckpoint(state, reader, playlist, item);
                 }
                 return state;
