@@ -771,8 +771,7 @@ namespace LiveSoundRack.Tray.Services
                     responseMilliseconds = -1;
                     return false;
                 }
-                CoreHealthSnapshot unused;
-                if (TryReadHealth(webBaseAddress + "/api/health", expectedIdentity, expectedSessionId, 500, out responseMilliseconds, out unused)) return true;
+                if (TryReadHealth(webBaseAddress + "/api/health", expectedIdentity, expectedSessionId, 500, out responseMilliseconds, out _)) return true;
                 SleepBeforeRetry(deadline, cancellationToken);
             }
             while (DateTime.UtcNow <= deadline);
